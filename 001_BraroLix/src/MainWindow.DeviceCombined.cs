@@ -1,0 +1,45 @@
+/*
+ * Declares the lists and timer shared by device, monitor and app selection.
+ */
+using System;
+using System.Buffers;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics.CodeAnalysis;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text.Json;
+using WinRT;
+using Avalonia.Controls;
+using Avalonia.Threading;
+using BraroLix.ViewModels;
+using Vortice.Direct3D11;
+using Vortice.DXGI;
+using NAudio.CoreAudioApi;
+using NAudio.CoreAudioApi.Interfaces;
+using NAudio.Wasapi;
+using NAudio.Wasapi.CoreAudioApi;
+
+
+namespace BraroLix;
+
+public partial class MainWindow
+{
+    /// <summary>
+    /// Runs parallel to DupCombo: CaptureUiSnapshotAsync uses DupCombo.SelectedIndex to pick an
+    /// endpoint id from this list.
+    /// </summary>
+    private readonly List<(string endpointId, string display)> _renderDevices = new();
+    private readonly List<WinCapture.MonitorInfo> _monitors = new();
+    private readonly List<AppItem> _apps = new();
+    /// <summary>
+    /// Fires every 5 seconds on the UI thread. The constructor hooks it to CheckAndRefreshAppAudio
+    /// and starts it.
+    /// </summary>
+    private readonly DispatcherTimer _appRefreshTimer = new() { Interval = TimeSpan.FromSeconds(5) };
+    /// <summary>
+    /// Starts as an empty array rather than null.
+    /// </summary>
+    private byte[] _silenceChunk = Array.Empty<byte>();
+}

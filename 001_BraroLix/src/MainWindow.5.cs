@@ -34,7 +34,7 @@ using NAudio.CoreAudioApi.Interfaces;
 using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
-using WinCapture;
+using static BraroLix.WinCapture;
 using Windows.Storage.Streams;
 
 using Debug = System.Diagnostics.Debug;
@@ -43,7 +43,7 @@ namespace BraroLix;
 
 public partial class MainWindow : Window
 {
-    private readonly partial struct GpuEncoderProbeKey : IEquatable<GpuEncoderProbeKey>
+    private readonly partial record struct GpuEncoderProbeKey
     {
         /// <summary>
         /// Out parameters follow field order, so a key unpacks positionally, e.g. var (path,

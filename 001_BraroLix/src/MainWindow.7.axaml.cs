@@ -75,7 +75,7 @@ public partial class MainWindow : Window
                 var stepPerf = Stopwatch.StartNew();
                 // Any earlier run is torn down before new per-run state is created, so its
                 // handlers and processes cannot write into the new channel or fields.
-                await StopStreamingCoreAsync(quietUi: true).ConfigureAwait(false);
+                await StopStreamingCoreAsync(preserveStatus: true).ConfigureAwait(false);
                 Log($"[StartupPerf] stop_previous_ms={stepPerf.ElapsedMilliseconds}");
                 // Stopping the previous run takes time, so cancellation is checked again before
                 // new resources are created.
@@ -292,7 +292,7 @@ public partial class MainWindow : Window
                 var ffmpegPath = Path.Combine(AppContext.BaseDirectory, "ffmpeg.exe");
                 // Audio capture is already running at this point, so a missing ffmpeg.exe tears
                 // the run down before returning with a connection message.
-                if (!File.Exists(ffmpegPath)) { Log("ERROR: ffmpeg.exe not found next to app. Put ffmpeg.exe in output folder."); _connectionFailure = "FFmpeg is missing. Put ffmpeg.exe next to Belrevan and press Start again."; await StopStreamingCoreAsync(quietUi: true).ConfigureAwait(false); return; }
+                if (!File.Exists(ffmpegPath)) { Log("ERROR: ffmpeg.exe not found next to app. Put ffmpeg.exe in output folder."); _connectionFailure = "FFmpeg is missing. Put ffmpeg.exe next to Belrevan and press Start again."; await StopStreamingCoreAsync(preserveStatus: true).ConfigureAwait(false); return; }
 
                 IntPtr hMon = GetHMonitor(mon);
                 _videoPipePath = FreshWgcPipeStreamer.CreatePipePath();
@@ -500,7 +500,7 @@ public partial class MainWindow : Window
                 // Teardown happens first. The app-audio message then replaces a plain cancel only
                 // if a capture callback flagged a failure.
                 Log("Stream startup cancelled.");
-                await StopStreamingCoreAsync(quietUi: true).ConfigureAwait(false);
+                await StopStreamingCoreAsync(preserveStatus: true).ConfigureAwait(false);
                 if (Volatile.Read(ref captureFailed) != 0)
                 {
                     _startupFailure = "App audio capture stopped. Try again or use Desktop Mix.";
@@ -513,13 +513,13 @@ public partial class MainWindow : Window
                 // while.
                 _startupFailure = ex.Message;
                 Log(_startupFailure);
-                await StopStreamingCoreAsync(quietUi: true).ConfigureAwait(false);
+                await StopStreamingCoreAsync(preserveStatus: true).ConfigureAwait(false);
             }
             catch (StreamConnectionException ex)
             {
                 _connectionFailure = ex.Message;
                 Log(_connectionFailure);
-                await StopStreamingCoreAsync(quietUi: true).ConfigureAwait(false);
+                await StopStreamingCoreAsync(preserveStatus: true).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -527,7 +527,7 @@ public partial class MainWindow : Window
                 // included, goes only to the log.
                 _connectionFailure = "Belrevan could not start the stream. Open Diagnostics for details and press Start to try again.";
                 Log($"ERROR: {ex}");
-                await StopStreamingCoreAsync(quietUi: true).ConfigureAwait(false);
+                await StopStreamingCoreAsync(preserveStatus: true).ConfigureAwait(false);
             }
         }
         finally

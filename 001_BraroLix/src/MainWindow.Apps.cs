@@ -23,7 +23,6 @@ using System.Text.Json;
 using WinRT;
 using Avalonia.Controls;
 using Avalonia.Threading;
-using BraroLix.ViewModels;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using NAudio.CoreAudioApi;
@@ -311,7 +310,7 @@ public partial class MainWindow
     /// </summary>
     private void CheckAndRefreshAppAudio()
     {
-        if (_closeInProgress || Math.Max(0, AudioModeCombo.SelectedIndex) != (int)AudioMode.SelectedApp || AppCombo.IsDropDownOpen) return;
+        if (_closeInProgress || Math.Max(0, AudioModeCombo.SelectedIndex) != (int)AudioMode.AppOnly || AppCombo.IsDropDownOpen) return;
         RefreshApps(false);
         if (!IsStreamProcessRunning() || RouteSecondaryCheck.IsChecked == true || _capturedAppPid <= 0) return;
         if (AppCombo.SelectedItem is not AppItem selected) return;

@@ -13,7 +13,6 @@ using System.Text.Json;
 using WinRT;
 using Avalonia.Controls;
 using Avalonia.Threading;
-using BraroLix.ViewModels;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using NAudio.CoreAudioApi;

@@ -17,7 +17,6 @@ using Windows.Graphics.Capture;
 using Windows.Graphics.DirectX.Direct3D11;
 using WinRT;
 using Vortice.Direct3D11;
-using Vortice.DX;
 using Vortice.DXGI;
 using Vortice.DCommon;
 using NAudio.CoreAudioApi;

@@ -16,7 +16,6 @@ using System.Threading.Tasks;
 using WinRT;
 using Avalonia.Controls;
 using Avalonia.Threading;
-using BraroLix.ViewModels;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using NAudio.CoreAudioApi;

@@ -14,7 +14,6 @@ using System.Threading;
 using WinRT;
 using Avalonia.Controls;
 using Avalonia.Threading;
-using BraroLix.ViewModels;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using NAudio.CoreAudioApi;

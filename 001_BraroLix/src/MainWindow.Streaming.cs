@@ -9,7 +9,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Net.Sockets;
 using Avalonia.Controls;
 using Avalonia.Threading;
-using BraroLix.ViewModels;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using NAudio.CoreAudioApi;

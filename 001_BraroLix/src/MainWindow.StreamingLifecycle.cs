@@ -10,7 +10,6 @@ using System.Net.Sockets;
 using System.Threading;
 using Avalonia.Controls;
 using Avalonia.Threading;
-using BraroLix.ViewModels;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using NAudio.CoreAudioApi;

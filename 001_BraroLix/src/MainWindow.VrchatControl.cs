@@ -26,7 +26,6 @@ using Windows.Graphics.Capture;
 using Windows.Graphics.DirectX.Direct3D11;
 using Windows.Storage;
 using Windows.Storage.Streams;
-using BraroLix.ViewModels;
 using System.Reactive.Disposables;
 using Vortice.Direct3D11;
 using Vortice.DXGI;

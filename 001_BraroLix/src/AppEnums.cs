@@ -1,0 +1,27 @@
+/*
+ * Enums that the stream, licence and remote-control code switch on. AudioMode follows the order
+ * of the items in AudioModeCombo, because the combo's index is cast to it.
+ */
+namespace BraroLix;
+
+internal enum AudioMode { DesktopMix, AppOnly, DesktopExcludeVrchat }
+
+internal enum VideoEncoder { Cpu, Nvenc, Amf }
+
+internal enum ClientMochiTier { Lite, Standard, Pro }
+
+internal enum VrchatCommandKind { Unknown, Auth, Move, Scroll, TypeCharacter, SpecialKey, LeftDown, LeftUp }
+
+/// <summary>
+/// Runs one routing call (SET or RESTORE) for a process against an output device.
+/// </summary>
+internal interface IAudioRouteRunner
+{
+    Task<AudioRouteResult> RunAsync(
+        string device,
+        string target,
+        string operation,
+        TimeSpan timeout,
+        CancellationToken cancellationToken,
+        int originalPid = 0);
+}

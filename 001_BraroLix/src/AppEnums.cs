@@ -11,17 +11,3 @@ internal enum VideoEncoder { Cpu, Nvenc, Amf }
 internal enum ClientMochiTier { Lite, Standard, Pro }
 
 internal enum VrchatCommandKind { Unknown, Auth, Move, Scroll, TypeCharacter, SpecialKey, LeftDown, LeftUp }
-
-/// <summary>
-/// Runs one routing call (SET or RESTORE) for a process against an output device.
-/// </summary>
-internal interface IAudioRouteRunner
-{
-    Task<AudioRouteResult> RunAsync(
-        string device,
-        string target,
-        string operation,
-        TimeSpan timeout,
-        CancellationToken cancellationToken,
-        int originalPid = 0);
-}

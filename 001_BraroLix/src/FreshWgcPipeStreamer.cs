@@ -18,7 +18,7 @@ internal sealed class FreshWgcPipeStreamer : IAsyncDisposable
     private readonly IntPtr _monitor;
     private readonly int _fps;
     private readonly Action<string> _log;
-    private readonly CancellationTokenSource _cts = new();
+    private CancellationTokenSource _cts = new();
     private WgcMonitorCapture? _capture;
     private NamedPipeServerStream? _pipe;
     private BgraFrameLayout _layout;
@@ -70,7 +70,7 @@ internal sealed class FreshWgcPipeStreamer : IAsyncDisposable
 
     public BgraFrameLayout StartCapture(string pipePath, string? resItem, CancellationToken ct)
     {
-        ct.Register(() => { try { _cts.Cancel(); } catch (ObjectDisposedException) { } });
+        _cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         _capture = new WgcMonitorCapture(_monitor);
         _layout = FfmpegCommand.ResolveOutputSize(_capture.Width, _capture.Height, resItem);
         var name = pipePath[(pipePath.IndexOf(PipePrefix, StringComparison.Ordinal))..];

@@ -95,25 +95,22 @@ internal static class Program
             response.EnsureSuccessStatusCode();
             await using var source = await response.Content.ReadAsStreamAsync();
             await using var target = File.Create(package);
+            using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
             var buffer = new byte[81920];
             long received = 0;
             int read;
             while ((read = await source.ReadAsync(buffer)) > 0)
             {
                 await target.WriteAsync(buffer.AsMemory(0, read));
+                hash.AppendData(buffer, 0, read);
                 received += read;
                 if (manifest.Size > 0) progress.Report((int)Math.Min(99, received * 100 / manifest.Size));
             }
-        }
-        progress.Report(100);
+            progress.Report(100);
 
-        var info = new FileInfo(package);
-        if (manifest.Size > 0 && info.Length != manifest.Size)
-            throw new InvalidDataException($"The package is {info.Length} bytes; the manifest says {manifest.Size}.");
-        await using (var stream = File.OpenRead(package))
-        {
-            var hash = Convert.ToHexString(await SHA256.HashDataAsync(stream));
-            if (!string.Equals(hash, manifest.Sha256, StringComparison.OrdinalIgnoreCase))
+            if (manifest.Size > 0 && received != manifest.Size)
+                throw new InvalidDataException($"The package is {received} bytes; the manifest says {manifest.Size}.");
+            if (!string.Equals(Convert.ToHexString(hash.GetHashAndReset()), manifest.Sha256, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("The package does not match the manifest's SHA-256.");
         }
 

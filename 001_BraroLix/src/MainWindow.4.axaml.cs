@@ -74,7 +74,7 @@ public partial class MainWindow : Window
 
             // Only the device ID is kept in the list, so a fresh MMDevice is looked up from it on
             // each start.
-            string renderDevId = _renderDevices[deviceIndex].DeviceId;
+            string renderDevId = _renderDevices[deviceIndex].Id;
 
             using var enumerator = new MMDeviceEnumerator();
             MMDevice renderDev = enumerator.GetDevice(renderDevId);
@@ -167,7 +167,7 @@ public partial class MainWindow : Window
     private bool TryResolveLiveApp(AppItem selected, out AppItem liveApp)
     {
         var apps = ScanAppProcesses();
-        var target = ChooseAppAudioTarget(selected, apps, warnOnMultiple: true);
+        var target = ChooseAppAudioTarget(selected, apps, allowSelectedFallback: true);
         if (target == null || !IsCurrentAppProcess(target))
         {
             liveApp = selected;
@@ -372,15 +372,15 @@ public partial class MainWindow : Window
     {
         int secondaryIndex = ui.SecondaryAudioDeviceIndex;
         if (secondaryIndex < 0 || secondaryIndex >= _renderDevices.Count)
-            throw new AppAudioStartupException("Pick the other playback device to send the app to.", manualSettingsOnly: false);
+            throw new AppAudioStartupException("Pick the other playback device to send the app to.", cleanupHandled: false);
 
-        string secondaryDeviceId = _renderDevices[secondaryIndex].DeviceId;
+        string secondaryDeviceId = _renderDevices[secondaryIndex].Id;
         if (!AudioRoutingHelper.TryGetDefaultRenderDeviceId(out string? defaultDeviceId) ||
             string.Equals(secondaryDeviceId, defaultDeviceId, StringComparison.OrdinalIgnoreCase))
         {
             throw new AppAudioStartupException(
                 "Pick a playback device other than your Windows default output to send the app to.",
-                manualSettingsOnly: false);
+                cleanupHandled: false);
         }
 
         return await _audioRoutes
@@ -802,7 +802,7 @@ public partial class MainWindow : Window
 
                 try
                 {
-                    await StartStreamingCoreAsync(preserveReconnectState: true);
+                    await StartStreamingCoreAsync(restarting: true);
                 }
                 finally
                 {

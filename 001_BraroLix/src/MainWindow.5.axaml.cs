@@ -145,12 +145,12 @@ public partial class MainWindow : Window
     /// unless the selected item is an AppItem.
     /// </summary>
     private UiSnapshot Snap() => new(
-        SelectedMonitorIndex: MonitorCombo.SelectedIndex,
-        StreamKey: _streamKey,
-        RtspUrl: _activeRelay.RtspUrl,
-        Resolution: EnforceLicensedResolution((ResCombo.SelectedItem as ComboBoxItem)?.Content?.ToString()?.Trim() ?? "1280:720"),
+        MonitorIndex: MonitorCombo.SelectedIndex,
+        Key: _streamKey,
+        Relay: _activeRelay,
+        ResItem: EnforceLicensedResolution((ResCombo.SelectedItem as ComboBoxItem)?.Content?.ToString()?.Trim() ?? "1280:720"),
         Fps: int.TryParse((FpsCombo.SelectedItem as ComboBoxItem)?.Content?.ToString(), out var fps) ? fps : 30,
-        BitrateKbps: (BitrateCombo.SelectedItem as ComboBoxItem)?.Content?.ToString()?.Trim() switch
+        BitrateK: (BitrateCombo.SelectedItem as ComboBoxItem)?.Content?.ToString()?.Trim() switch
         {
             "1 Mbps" => 1000,
             "1.5 Mbps" => 1500,
@@ -161,12 +161,12 @@ public partial class MainWindow : Window
             "5 Mbps" => 5000,
             _ => 2000
         },
-        AudioMode: (AudioMode)Math.Max(0, AudioModeCombo.SelectedIndex),
+        Mode: (AudioMode)Math.Max(0, AudioModeCombo.SelectedIndex),
         AudioDeviceIndex: AudioDeviceCombo.SelectedIndex,
         SecondaryAudioDeviceIndex: SecondaryAudioDeviceCombo.SelectedIndex,
-        RouteSecondaryOutput: RouteSecondaryCheck.IsChecked == true,
-        SelectedApp: AppCombo.SelectedItem as AppItem,
-        EnableGpuEncoding: GpuEncodingCheck.IsChecked == true);
+        RouteAppToSecondary: RouteSecondaryCheck.IsChecked == true,
+        App: AppCombo.SelectedItem as AppItem,
+        UseGpuEncoding: GpuEncodingCheck.IsChecked == true);
 
     /// <summary>
     /// Both texts start as the idle placeholders "--" and "Waiting" in the idle colour until a
@@ -229,7 +229,7 @@ public partial class MainWindow : Window
 
     private void SetReady()
     {
-        SetReadyState(showStoppedState: true);
+        SetReadyState(streaming: false);
     }
 
     /// <summary>

@@ -31,7 +31,7 @@ public partial class MainWindow : Window
     /// When restarting is true, relay preparation and the account check are skipped, and the
     /// earlier token and stream setup are reused through the snapshot.
     /// </summary>
-    private async Task StartCaptureAsync(bool restarting)
+    private async Task StartStreamingCoreAsync(bool restarting)
     {
         // Measures the whole start attempt; the finally block logs it on every exit path,
         // including the early returns.
@@ -455,7 +455,7 @@ public partial class MainWindow : Window
                 _ = StartTelemetryClientAsync(snapshot.Relay, streamKey, ct, telemetry);
 
                 // Audio writer (dedicated thread)
-                _audioWriterTask = Task.Run(AudioWriterLoopAsync, ct);
+                _audioWriterTask = Task.Run(() => AudioWriterLoop(ffmpeg, _audioChannel!, ct), ct);
 
                 // Track FFmpeg in a Job Object so it cannot outlive the app even if this
                 // process is terminated without running its normal shutdown code.

@@ -29,7 +29,7 @@ public partial class MainWindow
     /// Runs parallel to DupCombo: CaptureUiSnapshotAsync uses DupCombo.SelectedIndex to pick an
     /// endpoint id from this list.
     /// </summary>
-    private readonly List<(string endpointId, string display)> _renderDevices = new();
+    private readonly List<(string Id, string display)> _renderDevices = new();
     private readonly List<WinCapture.MonitorInfo> _monitors = new();
     private readonly List<AppItem> _apps = new();
     /// <summary>

@@ -143,7 +143,7 @@ namespace BraroLix
                 // below sets Content from the new state.
                 secondaryButton.IsEnabled = false;
                 secondaryButton.Content = "Checking…";
-                await RefreshMochiAccountAsync(isStartup: false);
+                await RefreshMochiAccountAsync(quiet: false);
                 secondaryButton.IsEnabled = true;
                 RefreshAccountSettingsUi();
             };
@@ -480,7 +480,7 @@ namespace BraroLix
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
                 Background = ThemeBackground
             };
-            var createButton = MakeMochiAccountDialogButton("Create account", isPrimary: true);
+            var createButton = MakeMochiAccountDialogButton("Create account", primary: true);
             var signInButton = MakeMochiAccountDialogButton("Sign in");
             var cancelButton = MakeMochiAccountDialogButton("Skip for now");
             // IsCancel lets the Escape key click this button, which closes the dialog with the

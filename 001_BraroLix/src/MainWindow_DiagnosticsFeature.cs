@@ -34,7 +34,7 @@ public partial class MainWindow
     /// metrics: they identify whether congestion is happening on this endpoint, but they do not
     /// identify the remote router or ISP hop itself.
     /// </summary>
-    private static (long Retransmitted, long Sent)? TryGetSystemTcpStats()
+    private static (long retrans, long Sent)? TryGetSystemTcpStats()
     {
         try
         {

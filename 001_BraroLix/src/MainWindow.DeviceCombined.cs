@@ -26,7 +26,7 @@ namespace BraroLix;
 public partial class MainWindow
 {
     /// <summary>
-    /// Runs parallel to DupCombo: CaptureUiSnapshotAsync uses DupCombo.SelectedIndex to pick an
+    /// Runs parallel to AudioDeviceCombo and SecondaryAudioDeviceCombo: their SelectedIndex picks an
     /// endpoint id from this list.
     /// </summary>
     private readonly List<(string Id, string display)> _renderDevices = new();

@@ -904,6 +904,7 @@ public partial class MainWindow : Window
         }
     }
 
+#if STREAM_TELEMETRY_OPTIONS // another version, for an options-based telemetry client; LinkTelemetryAsync starts telemetry
     /// <summary>
     /// Derives every telemetry endpoint from ServerStatsUrl. The HLS prefix is its path cut before
     /// "/api/server-stats" with "/hls" appended, so "/eu/api/server-stats" becomes "/eu/hls". The
@@ -956,6 +957,7 @@ public partial class MainWindow : Window
         _ = client.UpdateClientInfoAsync(() => WithCurrentTelemetryIdentity(clientInfo));
         SetHlsTelemetryVisual("HLS: telemetry starting", "#C8BDE0");
     }
+#endif
 
     /// <summary>
     /// POSTs the key as an escaped query parameter and reads "token" from the JSON reply. It tries

@@ -452,7 +452,7 @@ public partial class MainWindow : Window
                 // no lines until it is called.
                 ffmpeg.BeginErrorReadLine();
                 // Telemetry is started without awaiting; it is stopped through the stream token.
-                _ = StartTelemetryClientAsync(snapshot.Relay, streamKey, ct, telemetry);
+                _ = LinkTelemetryAsync(telemetry, snapshot.Relay, streamKey, ct);
 
                 // Audio writer (dedicated thread)
                 _audioWriterTask = Task.Run(() => AudioWriterLoop(ffmpeg, _audioChannel!, ct), ct);

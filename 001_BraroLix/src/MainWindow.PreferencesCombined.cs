@@ -26,7 +26,7 @@ namespace BraroLix;
 
 public partial class MainWindow
 {
-    private BelrevanUiSettings _uiSettings = new();
+    private BelrevanUiSettings _uiSettings = LoadUiSettings();
     /// <summary>
     /// Readonly and created together with the window.
     /// </summary>
@@ -37,7 +37,8 @@ public partial class MainWindow
     /// </summary>
     private readonly RelayDirectory _relayDirectory = new(
         BelrevanRegions.BuiltIn,
-        Path.Combine(UiSettingsDirectory, "relay-catalog.json"));
+        Path.Combine(UiSettingsDirectory, "relay-catalog.json"),
+        DefaultRtmpsPort);
     /// <summary>
     /// Defaults to the first built-in region, and the next field to the first theme, so both lists
     /// need at least one entry or construction throws.

@@ -28,6 +28,7 @@ namespace BraroLix
         /// <summary>Loads every persisted choice into the controls, then connects change handlers.</summary>
         private void InitializeStreamPreferences()
         {
+            InitializeRelaySelection();
             // A counter rather than a bool, so the nested increment inside
             // ApplySavedLicensedPreferences cannot turn saving back on before this outer block
             // ends.

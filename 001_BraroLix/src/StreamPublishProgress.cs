@@ -92,6 +92,20 @@ internal sealed class StreamPublishProgress
         return true;
     }
 
+    /// <summary>
+    /// Feeds one FFmpeg stats line ("frame=  42 ... time=00:00:01.40 ...") to Report; other lines
+    /// are ignored. Returns Report's stable signal.
+    /// </summary>
+    internal bool Observe(string line)
+    {
+        var frame = System.Text.RegularExpressions.Regex.Match(line, @"frame=\s*(\d+)");
+        var time = System.Text.RegularExpressions.Regex.Match(line, @"time=(\d+):(\d{2}):(\d{2}(?:\.\d+)?)");
+        if (!frame.Success || !time.Success) return false;
+        var seconds = int.Parse(time.Groups[1].Value) * 3600 + int.Parse(time.Groups[2].Value) * 60
+                      + double.Parse(time.Groups[3].Value, System.Globalization.CultureInfo.InvariantCulture);
+        return Report(int.Parse(frame.Groups[1].Value), (long)(seconds * 1000), Environment.TickCount64);
+    }
+
     /// <summary>True once no progress has been seen for the stall window.</summary>
     internal static bool HasStalled(long elapsedMs) => elapsedMs >= ProgressStallMs;
 }

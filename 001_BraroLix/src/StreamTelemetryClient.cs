@@ -638,6 +638,9 @@ public sealed class HlsChunkReadyEventArgs : EventArgs
     /// </summary>
     public double HlsReadyDelaySeconds { get; init; }
 
+    /// <summary>The HLS part's file extension, without the dot.</summary>
+    public string Extension { get; init; } = "m4s";
+
     /// <summary>
     /// Age since this app received the HLS part packet, for optional diagnostics.
     /// </summary>

@@ -1,18 +1,21 @@
 /*
- * The relay regions bundled with the app. Every host comes from BELREVAN_RELAY_HOST, so the app
- * can be pointed at a relay on this machine; without it the regions point at localhost.
+ * The relay regions bundled with the app. Their hosts come from BELREVAN_RELAY_HOST (Europe) and
+ * BELREVAN_RELAY_HOST_US, so the app can be pointed at relays on this machine; unset, they are
+ * localhost.
  */
 namespace BraroLix;
 
 internal static class BelrevanRegions
 {
-    private static string Host => Environment.GetEnvironmentVariable("BELREVAN_RELAY_HOST") is { Length: > 0 } host
-        ? host.ToLowerInvariant()
-        : "localhost";
-
     internal static readonly IReadOnlyList<RelayRegion> BuiltIn =
     [
-        new("EU", "Europe", Host, Host, Host, "/telemetry"),
-        new("US", "North America", Host, Host, Host, "/telemetry"),
+        Region("EU", "Europe", "BELREVAN_RELAY_HOST"),
+        Region("US", "North America", "BELREVAN_RELAY_HOST_US"),
     ];
+
+    private static RelayRegion Region(string id, string name, string hostVariable)
+    {
+        var host = Environment.GetEnvironmentVariable(hostVariable) is { Length: > 0 } value ? value.ToLowerInvariant() : "localhost";
+        return new RelayRegion(id, name, host, host, host, "/telemetry");
+    }
 }

@@ -272,7 +272,7 @@ public partial class MainWindow : Window
         {
             // Cache-busting the static notice matters because this is runtime
             // control from the developer, not a versioned application asset.
-            var endpoint = $"https://vendor.example/belrevan/notice.json?t={DateTimeOffset.UtcNow.ToUnixTimeSeconds()}";
+            var endpoint = $"{DeveloperNoticeUrl}?t={DateTimeOffset.UtcNow.ToUnixTimeSeconds()}";
             using var response = await DeveloperNoticeHttp.GetAsync(endpoint, _developerNoticeCancellation.Token);
             // Rejects a declared body larger than 8192 bytes before reading it. A response without
             // a Content-Length passes this check, which is why the string length is checked again

@@ -47,6 +47,19 @@ telemetry_tokens = {}  # stream key -> token
 live = set()           # stream keys being published
 
 
+STORE = os.path.join(args.state, "accounts.json")
+if os.path.exists(STORE):
+    with open(STORE) as f:
+        saved = json.load(f)
+    accounts, sessions, trusted, installs = saved["accounts"], saved["sessions"], saved["trusted"], saved["installs"]
+
+
+def save():
+    """Keeps accounts, sign-ins, trusted devices and pairings across restarts of the stand-in."""
+    with lock, open(STORE, "w") as f:
+        json.dump({"accounts": accounts, "sessions": sessions, "trusted": trusted, "installs": installs}, f)
+
+
 def log(*parts):
     print(time.strftime("%H:%M:%S"), *parts, flush=True)
 
@@ -147,10 +160,10 @@ class Handler(BaseHTTPRequestHandler):
                 return self.reply(200, {"enabled": False})
             with open(path, "rb") as f:
                 return self.reply(200, raw=f.read())
-        m = re.fullmatch(r"/([0-9a-f]{32})/([\w.-]+\.(m3u8|ts))", url.path)
+        m = re.fullmatch(r"/([0-9a-f]{32})/([\w.-]+\.(m3u8|m4s|mp4))", url.path)
         if m and os.path.exists(os.path.join(args.state, "live", m[1], m[2])):
             with open(os.path.join(args.state, "live", m[1], m[2]), "rb") as f:
-                return self.reply(200, raw=f.read(), content_type="application/vnd.apple.mpegurl" if m[3] == "m3u8" else "video/mp2t")
+                return self.reply(200, raw=f.read(), content_type="application/vnd.apple.mpegurl" if m[3] == "m3u8" else "video/mp4")
         self.reply(404, {"error": "not_found"})
 
     def do_POST(self):
@@ -169,6 +182,7 @@ class Handler(BaseHTTPRequestHandler):
                     return self.reply(409, {"ok": False, "error": "An account with this email already exists."})
                 accounts[email] = {"id": "acct_" + secrets.token_hex(6), "email": email, "password": data["password"],
                                    "displayName": (data.get("displayName") or "").strip() or "Mochi"}
+            save()
             log("registered", email)
             return self.reply(200, {"ok": True})
         if url.path == "/api/auth/login":
@@ -197,10 +211,12 @@ class Handler(BaseHTTPRequestHandler):
                 with lock:
                     trusted[device] = email
                 extra.append(f"mochi_device={device}; Path=/; Max-Age=2592000; HttpOnly")
+            save()
             return self.signed_in(email, extra)
         if url.path == "/api/auth/logout":
             with lock:
                 sessions.pop(self.cookies().get("mochi_auth", ""), None)
+            save()
             return self.reply(200, {"ok": True}, ["mochi_auth=; Path=/; Max-Age=0"])
         if url.path == "/api/belrevan/install/link":
             a, install = self.account(), data.get("installId") or ""
@@ -208,6 +224,7 @@ class Handler(BaseHTTPRequestHandler):
                 return self.reply(401, {"ok": False, "error": "sign_in_required"})
             with lock:
                 owner = installs.setdefault(install, a["id"])
+            save()
             if owner != a["id"]:
                 return self.reply(409, {"ok": False, "error": "install_already_linked"})
             return self.reply(200, {"ok": True, "installId": install, "accountId": a["id"]})
@@ -245,6 +262,7 @@ class Handler(BaseHTTPRequestHandler):
         cookie = secrets.token_urlsafe(24)
         with lock:
             sessions[cookie] = email
+        save()
         return self.reply(200, {"ok": True}, [f"mochi_auth={cookie}; Path=/; Max-Age=2592000; HttpOnly", *extra])
 
 
@@ -331,7 +349,7 @@ def ingest(conn, first):
         port = probe.getsockname()[1]
     ffmpeg = subprocess.Popen(["ffmpeg", "-hide_banner", "-loglevel", "error", "-y", "-f", "flv", "-listen", "1", "-i",
                                f"rtmp://127.0.0.1:{port}/live", "-c", "copy", "-f", "hls", "-hls_time", "2",
-                               "-hls_list_size", "6", os.path.join(out, "index.m3u8")])
+                               "-hls_list_size", "6", "-hls_segment_type", "fmp4", os.path.join(out, "index.m3u8")])
     for _ in range(50):
         try:
             local = socket.create_connection(("127.0.0.1", port))
@@ -354,8 +372,10 @@ def ingest(conn, first):
         while chunk:
             if key is None and len(seen) < 1 << 16:
                 seen += chunk
-                if (m := re.search(rb"\x00\x03app\x02(..)", seen[3073:], re.S)) and len(seen) >= 3073 + m.end() + struct.unpack(">H", m[1])[0]:
-                    app = seen[3073 + m.end(): 3073 + m.end() + struct.unpack(">H", m[1])[0]].decode(errors="replace")
+                # The AMF string may be split by one-byte chunk headers (0xC3), which are skipped.
+                if (m := re.search(rb"\x00\x03app\x02(..)", seen[3073:], re.S)) and \
+                        len(app := bytes(b for b in seen[3073 + m.end():] if b != 0xC3)) >= struct.unpack(">H", m[1])[0]:
+                    app = app[:struct.unpack(">H", m[1])[0]].decode(errors="replace")
                     key, _, query = app.partition("?")
                     token = parse_qs(query).get("publish_token", [None])[0]
                     if not re.fullmatch(r"[0-9a-f]{32}", key) or (token and not publish_token_valid(token, key)):

@@ -79,11 +79,15 @@ internal sealed class FreshWgcPipeStreamer : IAsyncDisposable
         return _layout;
     }
 
+    /// <summary>Starts pumping frames; the task completes once the encoder has taken the first one.</summary>
     public Task StartAsync()
     {
         if (_capture is null || _pipe is null) throw new InvalidOperationException("StartCapture must run first.");
-        return _pump ??= Task.Run(() => PumpAsync(_capture, _pipe, _cts.Token));
+        _pump ??= Task.Run(() => PumpAsync(_capture, _pipe, _cts.Token));
+        return _firstFrame.Task;
     }
+
+    private readonly TaskCompletionSource _firstFrame = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
     private async Task PumpAsync(WgcMonitorCapture capture, NamedPipeServerStream pipe, CancellationToken ct)
     {
@@ -126,12 +130,14 @@ internal sealed class FreshWgcPipeStreamer : IAsyncDisposable
                     Volatile.Write(ref _lastSlowWriteAtMs, Environment.TickCount64);
                 }
                 Interlocked.Increment(ref _frameId);
+                _firstFrame.TrySetResult();
             }
         }
-        catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { _firstFrame.TrySetCanceled(ct); }
         catch (IOException ex)
         {
             _log($"[FreshWGC] Video pipe closed: {ex.Message}");
+            _firstFrame.TrySetException(ex);
         }
     }
 

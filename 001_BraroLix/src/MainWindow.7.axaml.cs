@@ -494,6 +494,11 @@ public partial class MainWindow : Window
                     if (ct.IsCancellationRequested || ffmpeg.HasExited) return;
                     Log(gpuProbe is null ? "Stream is live (CPU encoder)." : $"Stream is live ({gpuProbe.Encoder}).");
                 });
+                // The publish scope takes over the confirmed encoder: ready state, watchdog, and an
+                // automatic restart if it exits unexpectedly.
+                var publishScope = new PublishScope { ct = ct, ffmpeg = ffmpeg, publishProgress = publishProgress, publishFailure = publishFailure, owner = this };
+                ffmpeg.Exited += publishScope.OnFfmpegExited;
+                await Dispatcher.UIThread.InvokeAsync(publishScope.ConfirmPublishing);
             }
             catch (OperationCanceledException)
             {

@@ -80,13 +80,14 @@ public partial class MainWindow : Window
                 });
                 client.HlsChunkReady += (_, chunk) => _ = Dispatcher.UIThread.InvokeAsync(() =>
                     Log("HLS groundwork queued ." + chunk.Extension));
+                client.HlsChunkReady += new HlsTelemetryScope { owner = this, clientInfo = clientInfo }.OnChunkReady;
                 // Falls back to clientInfo if the field has been cleared by the time this pass
                 // connects.
                 var clientInfoForRelay = await Dispatcher.UIThread.InvokeAsync(() => _currentTelemetryInfo ?? clientInfo);
-                // The client gets a delegate instead of a number, so it can read the current
-                // _dataGeneration atomically whenever it needs it.
+                // The client gets a delegate instead of a number, so it can read the latest
+                // encoded media time atomically whenever it needs it.
                 await client.ConnectAsync(new Uri(relayTelemetryUrl), key, _telemetryToken,
-                        () => Interlocked.Read(ref _dataGeneration), ct, clientInfoForRelay)
+                        () => Interlocked.Read(ref _lastEncodedMediaMs), ct, clientInfoForRelay)
                     .ConfigureAwait(false);
                 await client.WaitForDisconnectAsync(ct).ConfigureAwait(false);
                 if (!ct.IsCancellationRequested)

@@ -92,18 +92,25 @@ internal sealed class StreamPublishProgress
         return true;
     }
 
+    private int _seenFrame;
+    private long _seenOutputMs;
+
     /// <summary>
-    /// Feeds one FFmpeg stats line ("frame=  42 ... time=00:00:01.40 ...") to Report; other lines
-    /// are ignored. Returns Report's stable signal.
+    /// Feeds one line of FFmpeg's -progress output ("frame=42", "out_time=00:00:01.400000", ...);
+    /// each "progress=" line closes a report and passes the frame and output time to Report. A
+    /// classic stats line holding both frame= and time= is a report by itself. Returns Report's
+    /// stable signal.
     /// </summary>
     internal bool Observe(string line)
     {
         var frame = System.Text.RegularExpressions.Regex.Match(line, @"frame=\s*(\d+)");
+        if (frame.Success) _seenFrame = int.Parse(frame.Groups[1].Value);
         var time = System.Text.RegularExpressions.Regex.Match(line, @"time=(\d+):(\d{2}):(\d{2}(?:\.\d+)?)");
-        if (!frame.Success || !time.Success) return false;
-        var seconds = int.Parse(time.Groups[1].Value) * 3600 + int.Parse(time.Groups[2].Value) * 60
-                      + double.Parse(time.Groups[3].Value, System.Globalization.CultureInfo.InvariantCulture);
-        return Report(int.Parse(frame.Groups[1].Value), (long)(seconds * 1000), Environment.TickCount64);
+        if (time.Success)
+            _seenOutputMs = (long)((int.Parse(time.Groups[1].Value) * 3600 + int.Parse(time.Groups[2].Value) * 60
+                + double.Parse(time.Groups[3].Value, System.Globalization.CultureInfo.InvariantCulture)) * 1000);
+        return (line.StartsWith("progress=", StringComparison.Ordinal) || frame.Success && time.Success)
+               && Report(_seenFrame, _seenOutputMs, Environment.TickCount64);
     }
 
     /// <summary>True once no progress has been seen for the stall window.</summary>

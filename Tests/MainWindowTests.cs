@@ -1,5 +1,11 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Media;
@@ -13,16 +19,106 @@ public static class HeadlessApp
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 }
 
-/// <summary>The main window as the program builds it, with its settings in a fresh folder.</summary>
-public class MainWindowTests
+/// <summary>The account and relay stand-in from stubs/, over plain HTTP, with its log kept.</summary>
+public sealed class StandIn : IDisposable
 {
-    private static MainWindow Open(string? savedSettings = null)
+    private readonly Process _server;
+    public readonly List<string> Log = new();
+    public readonly string State = Directory.CreateTempSubdirectory("belrevan-standin").FullName;
+    public readonly string Url;
+
+    public StandIn()
     {
-        var folder = Directory.CreateTempSubdirectory("belrevan-test").FullName;
-        Environment.SetEnvironmentVariable("BELREVAN_SETTINGS_DIR", folder);
-        Environment.SetEnvironmentVariable("BELREVAN_ACCOUNT_URL", "https://localhost:9");
-        if (savedSettings != null) File.WriteAllText(Path.Combine(folder, "ui-settings.json"), savedSettings);
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        Url = $"http://localhost:{port}";
+        var repo = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(repo, "stubs", "belrevan_server.py"))) repo = Path.GetDirectoryName(repo)!;
+        var start = new ProcessStartInfo("python3") { RedirectStandardOutput = true };
+        foreach (var arg in new[] { "-u", Path.Combine(repo, "stubs", "belrevan_server.py"), "--plain", "--two-factor", "--port", $"{port}", "--state", State })
+            start.ArgumentList.Add(arg);
+        _server = Process.Start(start)!;
+        _server.OutputDataReceived += (_, e) => { lock (Log) if (e.Data != null) Log.Add(e.Data); };
+        _server.BeginOutputReadLine();
+        while (!Log.Any(line => line.Contains("stand-in on port"))) Thread.Sleep(50);
+        File.WriteAllText(Path.Combine(State, "notice.json"), """{"enabled":true,"type":"warning","message":"Relay maintenance tonight"}""");
+        Environment.SetEnvironmentVariable("BELREVAN_ACCOUNT_URL", Url);
+        Environment.SetEnvironmentVariable("BELREVAN_NOTICE_URL", Url + "/belrevan/notice.json");
+    }
+
+    public void Dispose() => _server.Kill();
+}
+
+/// <summary>The main window as the program builds it, with its settings in a fresh folder.</summary>
+public class MainWindowTests(StandIn standIn) : IClassFixture<StandIn>
+{
+    private string _folder = "";
+
+    private MainWindow Open(string? savedSettings = null)
+    {
+        _folder = Directory.CreateTempSubdirectory("belrevan-test").FullName;
+        Environment.SetEnvironmentVariable("BELREVAN_SETTINGS_DIR", _folder);
+        if (savedSettings != null) File.WriteAllText(Path.Combine(_folder, "ui-settings.json"), savedSettings);
         return new MainWindow();
+    }
+
+    private static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 200 && !done(); i++)
+        {
+            await Task.Delay(50);
+            Dispatcher.UIThread.RunJobs();
+        }
+        Assert.True(done());
+    }
+
+    private static async Task<Window> Dialog(Window owner, string title)
+    {
+        await Until(() => owner.OwnedWindows.Any(w => w.Title == title));
+        return owner.OwnedWindows.First(w => w.Title == title);
+    }
+
+    private static void Click(Window window, string label) =>
+        window.GetLogicalDescendants().OfType<Button>().First(b => b.IsEffectivelyVisible && Equals(b.Content, label))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    private static void Fill(Window window, params string[] values)
+    {
+        var boxes = window.GetLogicalDescendants().OfType<TextBox>().Where(b => b.IsEffectivelyVisible).ToArray();
+        for (var i = 0; i < values.Length; i++) boxes[i].Text = values[i];
+    }
+
+    [AvaloniaFact]
+    public async Task SignUpThenSignInWithTwoFactorKeepsTheSessionUntilSignOut()
+    {
+        var window = Open();
+        window.Show();
+        Click(await Dialog(window, "Mochi Account for streaming"), "Create account");
+        var register = await Dialog(window, "Create a Mochi Account");
+        Fill(register, "Tester", "tester@example.com", "hunter2hunter2", "hunter2hunter2");
+        Click(register, "Create account");
+        var signIn = await Dialog(window, "Sign in to Mochi Account");
+        Fill(signIn, "tester@example.com", " ");
+        Click(signIn, "Sign in");
+        await Until(() => signIn.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "Enter your email and password."));
+        Fill(signIn, "tester@example.com", "hunter2hunter2");
+        Click(signIn, "Sign in");
+        await Until(() => standIn.Log.Any(line => line.Contains("two-factor code for tester@example.com")));
+        string code;
+        lock (standIn.Log) code = standIn.Log.Last(line => line.Contains("two-factor code"))[^6..];
+        Fill(signIn, code);
+        Click(signIn, "Verify");
+        var session = Path.Combine(_folder, "account-session.bin");
+        await Until(() => File.Exists(session) && !window.OwnedWindows.Contains(signIn));
+
+        Click(window, "Settings");
+        var settings = await Dialog(window, "Belrevan settings");
+        Assert.Contains(settings.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "tester@example.com");
+        Assert.Contains(settings.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text?.StartsWith("Lite account") == true);
+        Click(settings, "Sign out");
+        await Until(() => !File.Exists(session));
     }
 
     [AvaloniaFact]
@@ -52,5 +148,26 @@ public class MainWindowTests
         var diagnostics = window.FindControl<Button>("DiagnosticsBtn")!;
         var row = Assert.IsAssignableFrom<Panel>(diagnostics.Parent);
         Assert.Contains(row.Children.OfType<Button>(), button => Equals(button.Content, "Settings"));
+    }
+
+    [AvaloniaFact]
+    public async Task TheDeveloperNoticeShowsAndABugReportReachesTheServer()
+    {
+        var window = Open();
+        window.Show();
+        await Until(() => window.FindControl<TextBlock>("DeveloperNoticeText")!.Text == "Relay maintenance tonight");
+        Assert.True(window.FindControl<Border>("DeveloperNoticeBanner")!.IsVisible);
+
+        Click(window, "Settings");
+        Click(await Dialog(window, "Belrevan settings"), "Report a bug");
+        var report = window.OwnedWindows.SelectMany(w => w.OwnedWindows).Concat(window.OwnedWindows).First(w => w.Title == "Report a bug — Belrevan");
+        Fill(report, "", "too short");
+        Click(report, "Send report");
+        Assert.Contains(report.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "Please describe the issue in at least 15 characters.");
+        Fill(report, "", "The stream froze after five minutes live");
+        Click(report, "Send report");
+        var reports = Path.Combine(standIn.State, "bug-reports");
+        await Until(() => Directory.EnumerateFiles(reports).Any());
+        Assert.Contains("froze after five minutes", File.ReadAllText(Directory.EnumerateFiles(reports).Single()));
     }
 }

@@ -25,12 +25,13 @@ parser.add_argument("--state", default="/tmp/belrevan-standin")
 parser.add_argument("--region", action="append", default=[], help="ID=host, e.g. EU=localhost")
 parser.add_argument("--two-factor", action="store_true")
 parser.add_argument("--require-account", action="store_true")
+parser.add_argument("--plain", action="store_true", help="plain HTTP without TLS, for tests")
 args = parser.parse_args()
 regions = dict(r.split("=", 1) for r in args.region) or {"EU": "localhost"}
 os.makedirs(os.path.join(args.state, "live"), exist_ok=True)
 os.makedirs(os.path.join(args.state, "bug-reports"), exist_ok=True)
 cert, key_file = os.path.join(args.state, "cert.pem"), os.path.join(args.state, "key.pem")
-if not os.path.exists(cert):
+if not args.plain and not os.path.exists(cert):
     subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "30", "-subj", "/CN=localhost",
                     "-addext", "subjectAltName=DNS:localhost,IP:127.0.0.1", "-addext", "basicConstraints=critical,CA:TRUE",
                     "-keyout", key_file, "-out", cert], check=True, capture_output=True)
@@ -429,7 +430,7 @@ class Reader:
 
 def serve(raw, address, context):
     try:
-        conn = context.wrap_socket(raw, server_side=True)
+        conn = raw if context is None else context.wrap_socket(raw, server_side=True)
         first = conn.recv(65536)
         if first[:1] == b"\x03":
             return ingest(conn, first)
@@ -443,8 +444,9 @@ def serve(raw, address, context):
 
 
 def main():
-    context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
-    context.load_cert_chain(cert, key_file)
+    context = None if args.plain else ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
+    if context:
+        context.load_cert_chain(cert, key_file)
     listener = socket.create_server(("0.0.0.0", args.port), reuse_port=True)
     log(f"belrevan stand-in on port {args.port}, regions {regions}, state in {args.state}")
     while True:

@@ -222,6 +222,7 @@ public partial class MainWindow : Window
                         Buffer.BlockCopy(e.Buffer, 0, chunk, 0, e.BytesRecorded);
                         _lastAudioMs = Environment.TickCount64;
                         _audioChannel?.Writer.TryWrite(chunk);
+                        NoteAudioLevel(chunk, audioFmt);
                     };
                     _desktopStoppedHandler = (_, e) =>
                     {
@@ -277,6 +278,7 @@ public partial class MainWindow : Window
                         if (ct.IsCancellationRequested) return;
                         _lastAudioMs = Environment.TickCount64;
                         _audioChannel?.Writer.TryWrite(data);
+                        NoteAudioLevel(data, audioFmt);
                     };
                     _procAudio.DataAvailable += _procDataHandler;
                 }

@@ -62,7 +62,9 @@ public partial class MainWindow
         {
             if (stop.IsCancellationRequested || e.BytesRecorded <= 0) return;
             _lastAudioMs = Environment.TickCount64;
-            _audioChannel?.Writer.TryWrite(e.Buffer[..e.BytesRecorded]);
+            var chunk = e.Buffer[..e.BytesRecorded];
+            _audioChannel?.Writer.TryWrite(chunk);
+            NoteAudioLevel(chunk, _activeAudioFormat);
         };
         _desktopStoppedHandler = (_, e) =>
         {
@@ -85,6 +87,7 @@ public partial class MainWindow
         {
             _lastAudioMs = Environment.TickCount64;
             _audioChannel?.Writer.TryWrite(data);
+            NoteAudioLevel(data, _activeAudioFormat);
         };
         capture.Error += _procErrorHandler;
         capture.DataAvailable += _procDataHandler;

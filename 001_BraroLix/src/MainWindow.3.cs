@@ -552,6 +552,7 @@ public partial class MainWindow : Window
     // Stream lifecycle drives the header status: ready / starting / restarting / reconnecting.
     private void SetReadyState(bool streaming)
     {
+        (_isStreaming, _isStartingStream) = (streaming, false);
         StreamConnectionNotice.IsVisible = false;
         StartBtn.IsEnabled = !streaming;
         // Generating a new key is allowed only while idle and after a stream link has been
@@ -577,6 +578,7 @@ public partial class MainWindow : Window
 
     private void SetStartingState()
     {
+        _isStartingStream = true;
         StreamConnectionNotice.IsVisible = false;
         StartBtn.IsEnabled = GenKeyBtn.IsEnabled = false;
         StopBtn.IsEnabled = true;

@@ -170,4 +170,22 @@ public class MainWindowTests(StandIn standIn) : IClassFixture<StandIn>
         await Until(() => Directory.EnumerateFiles(reports).Any());
         Assert.Contains("froze after five minutes", File.ReadAllText(Directory.EnumerateFiles(reports).Single()));
     }
+
+    [AvaloniaFact]
+    public async Task AChosenRegionIsSavedAndDiagnosticsOpenOnAStoppedStream()
+    {
+        var window = Open();
+        window.Show();
+        Click(window, "Settings");
+        var settings = await Dialog(window, "Belrevan settings");
+        var regions = settings.GetLogicalDescendants().OfType<ComboBox>().First();
+        Assert.Equal(["Automatic · lowest latency", "Europe", "North America"], regions.Items.Select(item => item!.ToString()));
+        regions.SelectedIndex = 2;
+        Assert.Contains("\"Region\":\"US\"", File.ReadAllText(Path.Combine(_folder, "ui-settings.json")));
+        settings.Close();
+
+        Click(window, "Diagnostics");
+        var diagnostics = await Dialog(window, "Belrevan diagnostics");
+        Assert.Contains(diagnostics.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "Stream stopped");
+    }
 }

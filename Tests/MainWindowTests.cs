@@ -172,7 +172,7 @@ public class MainWindowTests(StandIn standIn) : IClassFixture<StandIn>
     }
 
     [AvaloniaFact]
-    public async Task AChosenRegionIsSavedAndDiagnosticsOpenOnAStoppedStream()
+    public async Task ARegionIsSavedTheLicenceTermsShowAndDiagnosticsOpenOnAStoppedStream()
     {
         var window = Open();
         window.Show();
@@ -182,6 +182,10 @@ public class MainWindowTests(StandIn standIn) : IClassFixture<StandIn>
         Assert.Equal(["Automatic · lowest latency", "Europe", "North America"], regions.Items.Select(item => item!.ToString()));
         regions.SelectedIndex = 2;
         Assert.Contains("\"Region\":\"US\"", File.ReadAllText(Path.Combine(_folder, "ui-settings.json")));
+        Click(settings, "Read licence terms");
+        var terms = await Dialog(window, "Belrevan licences & cloud terms");
+        Assert.Contains(terms.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text?.Contains("GNU GENERAL PUBLIC LICENSE") == true);
+        terms.Close();
         settings.Close();
 
         Click(window, "Diagnostics");

@@ -192,4 +192,21 @@ public class MainWindowTests(StandIn standIn) : IClassFixture<StandIn>
         var diagnostics = await Dialog(window, "Belrevan diagnostics");
         Assert.Contains(diagnostics.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "Stream stopped");
     }
+
+    [AvaloniaFact]
+    public async Task OpeningTheWindowStartsTheUpdateCheckBesideTheApp()
+    {
+        var updater = Path.Combine(AppContext.BaseDirectory, "RenraDor.exe");
+        File.WriteAllText(updater, "#!/bin/sh\nprintf '%s\\n' \"$@\" > \"$0.args\"\n");
+        File.SetUnixFileMode(updater, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        File.Delete(updater + ".args");
+        Environment.SetEnvironmentVariable("BELREVAN_UPDATE_MANIFEST_URL", standIn.Url + "/update/manifest.json");
+        var window = Open();
+        window.Show();
+        await Until(() => File.Exists(updater + ".args") && File.ReadAllLines(updater + ".args").Length >= 13);
+        var args = File.ReadAllLines(updater + ".args");
+        Assert.Equal(["--check", "--app-id", "belrevan", "--app-name", "Belrevan", "--manifest", standIn.Url + "/update/manifest.json"], args[..7]);
+        Assert.Equal(Environment.ProcessId.ToString(), args[^1]);
+        File.Delete(updater);
+    }
 }

@@ -46,6 +46,9 @@ public sealed class StandIn : IDisposable
         File.WriteAllText(Path.Combine(State, "notice.json"), """{"enabled":true,"type":"warning","message":"Relay maintenance tonight"}""");
         Environment.SetEnvironmentVariable("BELREVAN_ACCOUNT_URL", Url);
         Environment.SetEnvironmentVariable("BELREVAN_NOTICE_URL", Url + "/belrevan/notice.json");
+        // The relays are a reserved name that resolves nowhere, so no test reaches a real relay.
+        Environment.SetEnvironmentVariable("BELREVAN_RELAY_HOST", "relay.invalid");
+        Environment.SetEnvironmentVariable("BELREVAN_RELAY_HOST_US", "relay.invalid");
     }
 
     public void Dispose() => _server.Kill();
@@ -208,5 +211,18 @@ public class MainWindowTests(StandIn standIn) : IClassFixture<StandIn>
         Assert.Equal(["--check", "--app-id", "belrevan", "--app-name", "Belrevan", "--manifest", standIn.Url + "/update/manifest.json"], args[..7]);
         Assert.Equal(Environment.ProcessId.ToString(), args[^1]);
         File.Delete(updater);
+    }
+
+    [AvaloniaFact]
+    public async Task GoingLiveWithNoReachableRelayIsRefusedAndTheButtonsReturnToReady()
+    {
+        var window = Open();
+        window.Show();
+        Click(window, "Start");
+        var status = window.FindControl<TextBlock>("StatusText")!;
+        await Until(() => status.Text == "Connection failed");
+        Assert.StartsWith("No streaming relay is reachable.", window.FindControl<TextBlock>("StreamConnectionNotice")!.Text);
+        Assert.True(window.FindControl<Button>("StartBtn")!.IsEnabled);
+        Assert.False(window.FindControl<Button>("StopBtn")!.IsEnabled);
     }
 }

@@ -83,9 +83,17 @@ public class MainWindowTests(StandIn standIn) : IClassFixture<StandIn>
         return owner.OwnedWindows.First(w => w.Title == title);
     }
 
-    private static void Click(Window window, string label) =>
-        window.GetLogicalDescendants().OfType<Button>().First(b => b.IsEffectivelyVisible && Equals(b.Content, label))
-            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    private static void Click(Window window, string label)
+    {
+        Button? Find() => window.GetLogicalDescendants().OfType<Button>().FirstOrDefault(b => b.IsEffectivelyVisible && Equals(b.Content, label));
+        for (var i = 0; i < 100 && Find() == null; i++)
+        {
+            Thread.Sleep(50);
+            Dispatcher.UIThread.RunJobs();
+        }
+        Assert.NotNull(Find());
+        Find()!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    }
 
     private static void Fill(Window window, params string[] values)
     {

@@ -4,9 +4,6 @@
  * buffer, CopyFromScreen reads the X screen through the screen-capture stand-in, DrawImage scales
  * by sampling the nearest pixel, and Save writes PNG through Avalonia.
  */
-using Avalonia;
-using Avalonia.Media.Imaging;
-using Avalonia.Platform;
 using BraroLix;
 
 namespace System.Drawing.Text { internal interface IGdiStandIn; }
@@ -36,13 +33,48 @@ namespace System.Drawing
         public int Height { get; } = height;
         internal byte[] Pixels { get; } = new byte[width * height * 4];
 
-        public unsafe void Save(Stream stream, Imaging.ImageFormat format)
+        /// <summary>Writes the pixels as an 8-bit RGBA PNG.</summary>
+        public void Save(Stream stream, Imaging.ImageFormat format)
         {
-            using var png = new WriteableBitmap(new PixelSize(Width, Height), new Vector(96, 96), Avalonia.Platform.PixelFormat.Bgra8888, AlphaFormat.Unpremul);
-            using (var frame = png.Lock())
+            var raw = new MemoryStream();
+            using (var zlib = new IO.Compression.ZLibStream(raw, IO.Compression.CompressionLevel.Fastest, true))
                 for (var row = 0; row < Height; row++)
-                    Pixels.AsSpan(row * Width * 4, Width * 4).CopyTo(new Span<byte>((byte*)frame.Address + row * frame.RowBytes, Width * 4));
-            png.Save(stream);
+                {
+                    zlib.WriteByte(0);
+                    var line = Pixels.AsSpan(row * Width * 4, Width * 4).ToArray();
+                    for (var i = 0; i < line.Length; i += 4) (line[i], line[i + 2]) = (line[i + 2], line[i]);
+                    zlib.Write(line);
+                }
+            stream.Write([0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A]);
+            var header = new byte[13];
+            Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(header, Width);
+            Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(4), Height);
+            (header[8], header[9]) = (8, 6);
+            Chunk(stream, "IHDR", header);
+            Chunk(stream, "IDAT", raw.ToArray());
+            Chunk(stream, "IEND", []);
+        }
+
+        private static void Chunk(Stream stream, string type, byte[] data)
+        {
+            var body = new byte[4 + data.Length];
+            System.Text.Encoding.ASCII.GetBytes(type, body);
+            data.CopyTo(body, 4);
+            var length = new byte[4];
+            Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(length, data.Length);
+            stream.Write(length);
+            stream.Write(body);
+            var crc = ~0u;
+            foreach (var b in body) crc = (crc >> 8) ^ Crc((int)((crc ^ b) & 0xFF));
+            Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(length, ~crc);
+            stream.Write(length);
+        }
+
+        private static uint Crc(int n)
+        {
+            var c = (uint)n;
+            for (var k = 0; k < 8; k++) c = (c & 1) != 0 ? 0xEDB88320 ^ (c >> 1) : c >> 1;
+            return c;
         }
 
         public void Dispose() { }

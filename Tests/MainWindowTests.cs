@@ -116,6 +116,7 @@ public class MainWindowTests(StandIn standIn) : IClassFixture<StandIn>
         await Until(() => signIn.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "Enter your email and password."));
         Fill(signIn, "tester@example.com", "hunter2hunter2");
         Click(signIn, "Sign in");
+        await Until(() => signIn.GetLogicalDescendants().OfType<Button>().Any(b => b.IsEffectivelyVisible && Equals(b.Content, "Verify")));
         await Until(() => standIn.Log.Any(line => line.Contains("two-factor code for tester@example.com")));
         string code;
         lock (standIn.Log) code = standIn.Log.Last(line => line.Contains("two-factor code"))[^6..];

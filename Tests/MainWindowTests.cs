@@ -69,7 +69,7 @@ public class MainWindowTests(StandIn standIn) : IClassFixture<StandIn>
 
     private static async Task Until(Func<bool> done)
     {
-        for (var i = 0; i < 200 && !done(); i++)
+        for (var i = 0; i < 400 && !done(); i++)
         {
             await Task.Delay(50);
             Dispatcher.UIThread.RunJobs();

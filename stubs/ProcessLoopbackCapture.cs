@@ -43,25 +43,15 @@ public sealed class ProcessLoopbackCapture : IDisposable
         return await Task.FromResult(new ProcessLoopbackCapture(input.GetProperty("index").GetInt32().ToString(), log));
     }
 
-    /// <summary>The process and every process below it, from the parents in /proc.</summary>
+    /// <summary>The process and every process below it.</summary>
     private static HashSet<int> ProcessTree(int root)
     {
-        var parents = new Dictionary<int, int>();
-        foreach (var dir in Directory.EnumerateDirectories("/proc"))
-        {
-            if (!int.TryParse(Path.GetFileName(dir), out var pid)) continue;
-            try
-            {
-                var stat = File.ReadAllText(Path.Combine(dir, "stat"));
-                parents[pid] = int.Parse(stat[(stat.LastIndexOf(')') + 2)..].Split(' ')[1]);
-            }
-            catch (IOException) { }
-        }
+        var processes = LinuxProcesses.Read();
         var tree = new HashSet<int> { root };
         for (var grown = true; grown;)
         {
             grown = false;
-            foreach (var (pid, parent) in parents)
+            foreach (var (pid, parent, _) in processes)
                 if (tree.Contains(parent) && tree.Add(pid)) grown = true;
         }
         return tree;

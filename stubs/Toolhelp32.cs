@@ -26,25 +26,12 @@ public partial class MainWindow
 
     private static IntPtr CreateToolhelp32Snapshot(uint flags, uint processId)
     {
-        var entries = new List<ProcessEntry32>();
-        foreach (var dir in Directory.EnumerateDirectories("/proc"))
+        var entries = LinuxProcesses.Read().Select(process => new ProcessEntry32
         {
-            if (!uint.TryParse(Path.GetFileName(dir), out var pid)) continue;
-            try
-            {
-                // "pid (comm) state ppid ...": the name may hold spaces, so fields are read after its ')'.
-                var stat = File.ReadAllText(Path.Combine(dir, "stat"));
-                var close = stat.LastIndexOf(')');
-                var fields = stat[(close + 2)..].Split(' ');
-                entries.Add(new ProcessEntry32
-                {
-                    th32ProcessID = pid,
-                    th32ParentProcessID = uint.Parse(fields[1]),
-                    szExeFile = stat[(stat.IndexOf('(') + 1)..close]
-                });
-            }
-            catch (IOException) { }
-        }
+            th32ProcessID = (uint)process.Pid,
+            th32ParentProcessID = (uint)process.Parent,
+            szExeFile = process.Name
+        }).ToList();
         var handle = (IntPtr)Interlocked.Increment(ref _lastSnapshot);
         lock (Snapshots) Snapshots[handle] = (entries, 0);
         return handle;
@@ -71,5 +58,27 @@ public partial class MainWindow
     private static bool CloseHandle(IntPtr handle)
     {
         lock (Snapshots) return Snapshots.Remove(handle);
+    }
+}
+
+/// <summary>The running processes as /proc lists them: ID, parent ID and name.</summary>
+internal static class LinuxProcesses
+{
+    internal static List<(int Pid, int Parent, string Name)> Read()
+    {
+        var processes = new List<(int, int, string)>();
+        foreach (var dir in Directory.EnumerateDirectories("/proc"))
+        {
+            if (!int.TryParse(Path.GetFileName(dir), out var pid)) continue;
+            try
+            {
+                // "pid (comm) state ppid ...": the name may hold spaces, so fields are read after its ')'.
+                var stat = File.ReadAllText(Path.Combine(dir, "stat"));
+                var close = stat.LastIndexOf(')');
+                processes.Add((pid, int.Parse(stat[(close + 2)..].Split(' ')[1]), stat[(stat.IndexOf('(') + 1)..close]));
+            }
+            catch (IOException) { }
+        }
+        return processes;
     }
 }

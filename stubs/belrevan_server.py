@@ -329,8 +329,9 @@ class Telemetry:
     def segments(self, now):
         try:
             with open(os.path.join(args.state, "live", self.key, "index.m3u8")) as f:
-                lengths = [float(x) for x in re.findall(r"#EXTINF:([\d.]+)", f.read())]
-            first = int(re.search(r"#EXT-X-MEDIA-SEQUENCE:(\d+)", open(os.path.join(args.state, "live", self.key, "index.m3u8")).read())[1])
+                playlist = f.read()
+            lengths = [float(x) for x in re.findall(r"#EXTINF:([\d.]+)", playlist)]
+            first = int(re.search(r"#EXT-X-MEDIA-SEQUENCE:(\d+)", playlist)[1])
         except (OSError, TypeError):
             return
         while self.sent < first + len(lengths):

@@ -48,10 +48,10 @@ public partial class MainWindow
     private CancellationTokenSource? _encodingDelayCts;
     private CancellationTokenSource? _diagnosticsCts;
     private CancellationTokenSource? _serverStatsCts;
-    private CancellationTokenSource? _streamStartupCts;
+    /// <summary>The stop path's name for the start request that is still running.</summary>
+    private CancellationTokenSource? _streamStartupCts => _startRequestCts;
 
     private long _stopGeneration;
-    private long _dataGeneration;
     private long _lastAudioMs;
     private long _lastEncodedMediaMs;
     private long _lastFfmpegElapsedMs;

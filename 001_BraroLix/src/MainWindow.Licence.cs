@@ -48,9 +48,7 @@ public partial class MainWindow
     }
 
     private (string AccountId, string Tier) GetTelemetryAccountIdentity() =>
-        _mochiAccountSession is { } session && !_mochiAccountNeedsSignIn
-            ? (session.Profile.ServerAccountId, _licensedTier.ToString())
-            : ("", _licensedTier.ToString());
+        (_mochiAccountNeedsSignIn ? "" : _mochiAccountSession?.Profile.ServerAccountId ?? "", _licensedTier.ToString());
 
     private async Task<(bool Ok, string Message)> SignInToMochiAccountAsync(string? email, string? password)
     {

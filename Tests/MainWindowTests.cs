@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
@@ -23,35 +24,61 @@ public static class HeadlessApp
 public sealed class StandIn : IDisposable
 {
     private readonly Process _server;
+    private readonly X509Certificate2? _trusted;
     public readonly List<string> Log = new();
     public readonly string State = Directory.CreateTempSubdirectory("belrevan-standin").FullName;
     public readonly string Url;
 
-    public StandIn()
+    public StandIn() : this(FreePort(), "--plain", "--two-factor")
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        Url = $"http://localhost:{port}";
+        File.WriteAllText(Path.Combine(State, "notice.json"), """{"enabled":true,"type":"warning","message":"Relay maintenance tonight"}""");
+        Environment.SetEnvironmentVariable("BELREVAN_ACCOUNT_URL", Url);
+        Environment.SetEnvironmentVariable("BELREVAN_NOTICE_URL", Url + "/belrevan/notice.json");
+    }
+
+    private StandIn(int port, params string[] options)
+    {
+        Url = options.Contains("--plain") ? $"http://localhost:{port}" : "https://localhost";
         var repo = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(repo, "stubs", "belrevan_server.py"))) repo = Path.GetDirectoryName(repo)!;
         var start = new ProcessStartInfo("python3") { RedirectStandardOutput = true };
-        foreach (var arg in new[] { "-u", Path.Combine(repo, "stubs", "belrevan_server.py"), "--plain", "--two-factor", "--port", $"{port}", "--state", State })
+        foreach (var arg in new[] { "-u", Path.Combine(repo, "stubs", "belrevan_server.py"), "--port", $"{port}", "--state", State }.Concat(options))
             start.ArgumentList.Add(arg);
         _server = Process.Start(start)!;
         _server.OutputDataReceived += (_, e) => { lock (Log) if (e.Data != null) Log.Add(e.Data); };
         _server.BeginOutputReadLine();
         while (!Log.Any(line => line.Contains("stand-in on port"))) Thread.Sleep(50);
-        File.WriteAllText(Path.Combine(State, "notice.json"), """{"enabled":true,"type":"warning","message":"Relay maintenance tonight"}""");
-        Environment.SetEnvironmentVariable("BELREVAN_ACCOUNT_URL", Url);
-        Environment.SetEnvironmentVariable("BELREVAN_NOTICE_URL", Url + "/belrevan/notice.json");
-        // The relays are a reserved name that resolves nowhere, so no test reaches a real relay.
-        Environment.SetEnvironmentVariable("BELREVAN_RELAY_HOST", "relay.invalid");
-        Environment.SetEnvironmentVariable("BELREVAN_RELAY_HOST_US", "relay.invalid");
+        if (Url.StartsWith("http:")) return;
+        // The stand-in's own certificate is trusted for this user while it runs.
+        _trusted = X509Certificate2.CreateFromPem(File.ReadAllText(Path.Combine(State, "cert.pem")));
+        using var roots = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+        roots.Open(OpenFlags.ReadWrite);
+        roots.Add(_trusted);
     }
 
-    public void Dispose() => _server.Kill();
+    /// <summary>
+    /// The relay and ingest on TLS port 443 of localhost, where the bundled regions point. No other
+    /// test starts one, so there no relay is reachable.
+    /// </summary>
+    public static StandIn Relay() => new(443);
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    public void Dispose()
+    {
+        _server.Kill(true);
+        if (_trusted == null) return;
+        using var roots = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+        roots.Open(OpenFlags.ReadWrite);
+        roots.Remove(_trusted);
+    }
 }
 
 /// <summary>The main window as the program builds it, with its settings in a fresh folder.</summary>
@@ -233,5 +260,25 @@ public class MainWindowTests(StandIn standIn) : IClassFixture<StandIn>
         Assert.StartsWith("No streaming relay is reachable.", window.FindControl<TextBlock>("StreamConnectionNotice")!.Text);
         Assert.True(window.FindControl<Button>("StartBtn")!.IsEnabled);
         Assert.False(window.FindControl<Button>("StopBtn")!.IsEnabled);
+    }
+
+    [AvaloniaFact]
+    public async Task GoingLivePublishesTheScreenToTheRelayAsHlsAndStopReturnsToReady()
+    {
+        using var relay = StandIn.Relay();
+        // Debian's ffmpeg, told to check the ingest against the stand-in's certificate.
+        var ffmpeg = Path.Combine(AppContext.BaseDirectory, "ffmpeg.exe");
+        File.WriteAllText(ffmpeg, $"#!/bin/bash\nexec ffmpeg \"${{@:1:$#-1}}\" -ca_file {relay.State}/cert.pem \"${{@: -1}}\"\n");
+        File.SetUnixFileMode(ffmpeg, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var window = Open();
+        window.Show();
+        Click(window, "Start");
+        var status = window.FindControl<TextBlock>("StatusText")!;
+        await Until(() => status.Text == "Live");
+        var live = Path.Combine(relay.State, "live");
+        await Until(() => Directory.EnumerateFiles(live, "*.m4s", SearchOption.AllDirectories).Any());
+        Click(window, "Stop");
+        await Until(() => status.Text == "Ready to stream");
+        Assert.True(window.FindControl<Button>("StartBtn")!.IsEnabled);
     }
 }

@@ -155,7 +155,8 @@ public class MainWindowTests(StandIn standIn) : IClassFixture<StandIn>
         Click(window, "Settings");
         var settings = await Dialog(window, "Belrevan settings");
         Assert.Contains(settings.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "tester@example.com");
-        Assert.Contains(settings.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text?.StartsWith("Lite account") == true);
+        // A paired install shows the licence alone, with no pairing warning after it.
+        Assert.Contains(settings.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text?.StartsWith("Lite account") == true && !t.Text.Contains("pairing"));
         Click(settings, "Sign out");
         await Until(() => !File.Exists(session));
     }
@@ -178,6 +179,29 @@ public class MainWindowTests(StandIn standIn) : IClassFixture<StandIn>
         var background = Assert.IsType<LinearGradientBrush>(window.Background);
         Assert.Equal([Color.Parse("#102030"), Color.Parse("#2D1229")], background.GradientStops.Select(stop => stop.Color));
         Assert.Equal(Color.Parse("#FFF2FA"), Assert.IsType<SolidColorBrush>(window.Foreground).Color);
+    }
+
+    [AvaloniaFact]
+    public async Task TheColourEditorRepaintsAndSavesTheWindowAndAPresetDropsTheCustomColours()
+    {
+        var window = Open();
+        window.Show();
+        Click(window, "Settings");
+        var settings = await Dialog(window, "Belrevan settings");
+        var row = settings.GetLogicalDescendants().OfType<TextBlock>().First(t => t.Text == "Background colour").Parent!;
+        row.GetLogicalDescendants().OfType<Button>().First().RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var before = Assert.IsType<SolidColorBrush>(window.Background).Color;
+        var hue = settings.GetLogicalDescendants().OfType<Slider>().First(s => Avalonia.Automation.AutomationProperties.GetName(s) == "Hue");
+        hue.Value = (hue.Value + 180) % 360;
+        var painted = Assert.IsType<SolidColorBrush>(window.Background).Color;
+        Assert.NotEqual(before, painted);
+        var saved = Path.Combine(_folder, "ui-settings.json");
+        await Until(() => File.Exists(saved) && File.ReadAllText(saved).Contains($"\"Background\":\"#{painted.R:X2}{painted.G:X2}{painted.B:X2}\""));
+
+        settings.GetLogicalDescendants().OfType<Button>().First(b => Equals(b.Tag, "Plum Fade")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.IsType<LinearGradientBrush>(window.Background);
+        Assert.Contains("\"Theme\":\"Plum Fade\"", File.ReadAllText(saved));
+        Assert.DoesNotContain("\"Background\"", File.ReadAllText(saved));
     }
 
     [AvaloniaFact]

@@ -286,14 +286,19 @@ public class MainWindowTests(StandIn standIn) : IClassFixture<StandIn>
         Assert.False(window.FindControl<Button>("StopBtn")!.IsEnabled);
     }
 
+    /// <summary>Debian's ffmpeg beside the app, told to check the ingest against the relay stand-in's certificate.</summary>
+    private static void UseFfmpegTrusting(StandIn relay)
+    {
+        var ffmpeg = Path.Combine(AppContext.BaseDirectory, "ffmpeg.exe");
+        File.WriteAllText(ffmpeg, $"#!/bin/bash\nexec ffmpeg \"${{@:1:$#-1}}\" -ca_file {relay.State}/cert.pem \"${{@: -1}}\"\n");
+        File.SetUnixFileMode(ffmpeg, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+    }
+
     [AvaloniaFact]
     public async Task GoingLivePublishesTheScreenToTheRelayAsHlsAndStopReturnsToReady()
     {
         using var relay = StandIn.Relay();
-        // Debian's ffmpeg, told to check the ingest against the stand-in's certificate.
-        var ffmpeg = Path.Combine(AppContext.BaseDirectory, "ffmpeg.exe");
-        File.WriteAllText(ffmpeg, $"#!/bin/bash\nexec ffmpeg \"${{@:1:$#-1}}\" -ca_file {relay.State}/cert.pem \"${{@: -1}}\"\n");
-        File.SetUnixFileMode(ffmpeg, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        UseFfmpegTrusting(relay);
         var window = Open();
         window.Show();
         Click(window, "Start");
@@ -304,5 +309,42 @@ public class MainWindowTests(StandIn standIn) : IClassFixture<StandIn>
         Click(window, "Stop");
         await Until(() => status.Text == "Ready to stream");
         Assert.True(window.FindControl<Button>("StartBtn")!.IsEnabled);
+    }
+
+    [AvaloniaFact]
+    public async Task SoundOnTheDesktopOutputMovesTheMeterAndFollowsAnotherOutputChosenWhileLive()
+    {
+        // The sound server behind the WASAPI stand-in, with two outputs and a tone on the first.
+        Process.Start("pulseaudio", "--start --exit-idle-time=-1")!.WaitForExit();
+        string Output(string name) => Process.Start(new ProcessStartInfo("pactl", $"load-module module-null-sink sink_name={name} sink_properties=device.description={name}") { RedirectStandardOutput = true })!.StandardOutput.ReadToEnd().Trim();
+        string[] modules = [Output("First"), Output("Swap")];
+        Process Tone(string sink) => Process.Start("ffmpeg", $"-loglevel quiet -re -f lavfi -i sine=frequency=440 -f pulse -device {sink} tone")!;
+        var tone = Tone("First");
+        using var relay = StandIn.Relay();
+        UseFfmpegTrusting(relay);
+        try
+        {
+            var window = Open();
+            window.Show();
+            var devices = window.FindControl<ComboBox>("AudioDeviceCombo")!;
+            await Until(() => devices.Items.Contains("Swap"));
+            devices.SelectedItem = "First";
+            Click(window, "Start");
+            await Until(() => window.FindControl<TextBlock>("StatusText")!.Text == "Live");
+            var meter = window.FindControl<TextBlock>("AudioLevelText")!;
+            await Until(() => meter.Text is { Length: > 0 } level && level != "0%");
+
+            tone.Kill();
+            await Until(() => meter.Text == "0%");
+            devices.SelectedItem = "Swap";
+            tone = Tone("Swap");
+            await Until(() => meter.Text != "0%");
+            Click(window, "Stop");
+        }
+        finally
+        {
+            tone.Kill();
+            foreach (var module in modules) Process.Start("pactl", $"unload-module {module}")!.WaitForExit();
+        }
     }
 }

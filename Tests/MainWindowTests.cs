@@ -306,6 +306,13 @@ public class MainWindowTests(StandIn standIn) : IClassFixture<StandIn>
         await Until(() => status.Text == "Live");
         var live = Path.Combine(relay.State, "live");
         await Until(() => Directory.EnumerateFiles(live, "*.m4s", SearchOption.AllDirectories).Any());
+        // The relay's signed telemetry reports each HLS segment as it is ready.
+        var hls = window.FindControl<TextBlock>("HlsTelemetryText")!;
+        await Until(() => hls.Text == "HLS: live" || hls.Text?.EndsWith("s ready") == true);
+        // An encoder that dies is started again on its own.
+        foreach (var encoder in Process.GetProcessesByName("ffmpeg").Where(p => File.ReadAllText($"/proc/{p.Id}/cmdline").Contains("-ca_file"))) encoder.Kill();
+        await Until(() => status.Text?.StartsWith("Reconnecting") == true);
+        await Until(() => status.Text == "Live");
         Click(window, "Stop");
         await Until(() => status.Text == "Ready to stream");
         Assert.True(window.FindControl<Button>("StartBtn")!.IsEnabled);

@@ -354,4 +354,31 @@ public class MainWindowTests(StandIn standIn) : IClassFixture<StandIn>
             foreach (var module in modules) Process.Start("pactl", $"unload-module {module}")!.WaitForExit();
         }
     }
+
+    [AvaloniaFact]
+    public async Task OneAppsOwnSoundIsCapturedForTheStreamAndMovesTheMeter()
+    {
+        // A game by the name the app list always offers, playing a tone through the sound server.
+        Process.Start("pulseaudio", "--start --exit-idle-time=-1")!.WaitForExit();
+        var game = Path.Combine(Directory.CreateTempSubdirectory("game").FullName, "VRChat");
+        File.CreateSymbolicLink(game, "/usr/bin/ffmpeg");
+        using var playing = Process.Start(game, "-loglevel quiet -re -f lavfi -i sine=frequency=440 -f pulse tone")!;
+        using var relay = StandIn.Relay();
+        UseFfmpegTrusting(relay);
+        try
+        {
+            var window = Open();
+            window.Show();
+            window.FindControl<ComboBox>("AudioModeCombo")!.SelectedIndex = (int)AudioMode.AppOnly;
+            var apps = window.FindControl<ComboBox>("AppCombo")!;
+            await Until(() => apps.Items.Any(app => app?.ToString() == "VRChat"));
+            apps.SelectedItem = apps.Items.First(app => app?.ToString() == "VRChat");
+            Click(window, "Start");
+            await Until(() => window.FindControl<TextBlock>("StatusText")!.Text == "Live");
+            var meter = window.FindControl<TextBlock>("AudioLevelText")!;
+            await Until(() => meter.Text is { Length: > 0 } level && level != "0%");
+            Click(window, "Stop");
+        }
+        finally { playing.Kill(); }
+    }
 }

@@ -65,7 +65,8 @@ public sealed class ProcessLoopbackCapture : IDisposable
         {
             while ((read = _parec.StandardOutput.BaseStream.Read(buffer, 0, buffer.Length)) > 0) DataAvailable?.Invoke(buffer[..read]);
         }
-        catch (IOException) { }
+        // Dispose may come before the first read or end one that is waiting.
+        catch (Exception e) when (e is IOException or ObjectDisposedException) { }
         if (_running) Error?.Invoke("The app's audio stream ended.");
     }
 

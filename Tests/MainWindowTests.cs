@@ -20,7 +20,7 @@ public static class HeadlessApp
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 }
 
-/// <summary>The account and relay stand-in from stubs/, over plain HTTP, with its log kept.</summary>
+/// <summary>The account and relay stand-in from stubs/, over plain HTTP or as the TLS relay, with its log kept.</summary>
 public sealed class StandIn : IDisposable
 {
     private readonly Process _server;
@@ -294,6 +294,14 @@ public class MainWindowTests(StandIn standIn) : IClassFixture<StandIn>
         File.SetUnixFileMode(ffmpeg, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
     }
 
+    /// <summary>The sound server behind the WASAPI stand-in, with the outputs First and Swap added; returns their modules.</summary>
+    private static string[] StartSoundWithTwoOutputs()
+    {
+        Process.Start("pulseaudio", "--start --exit-idle-time=-1")!.WaitForExit();
+        string Output(string name) => Process.Start(new ProcessStartInfo("pactl", $"load-module module-null-sink sink_name={name} sink_properties=device.description={name}") { RedirectStandardOutput = true })!.StandardOutput.ReadToEnd().Trim();
+        return [Output("First"), Output("Swap")];
+    }
+
     [AvaloniaFact]
     public async Task GoingLivePublishesTheScreenToTheRelayAsHlsAndStopReturnsToReady()
     {
@@ -321,10 +329,8 @@ public class MainWindowTests(StandIn standIn) : IClassFixture<StandIn>
     [AvaloniaFact]
     public async Task SoundOnTheDesktopOutputMovesTheMeterAndFollowsAnotherOutputChosenWhileLive()
     {
-        // The sound server behind the WASAPI stand-in, with two outputs and a tone on the first.
-        Process.Start("pulseaudio", "--start --exit-idle-time=-1")!.WaitForExit();
-        string Output(string name) => Process.Start(new ProcessStartInfo("pactl", $"load-module module-null-sink sink_name={name} sink_properties=device.description={name}") { RedirectStandardOutput = true })!.StandardOutput.ReadToEnd().Trim();
-        string[] modules = [Output("First"), Output("Swap")];
+        // A tone on the first of two outputs.
+        var modules = StartSoundWithTwoOutputs();
         Process Tone(string sink) => Process.Start("ffmpeg", $"-loglevel quiet -re -f lavfi -i sine=frequency=440 -f pulse -device {sink} tone")!;
         var tone = Tone("First");
         using var relay = StandIn.Relay();
@@ -355,14 +361,17 @@ public class MainWindowTests(StandIn standIn) : IClassFixture<StandIn>
         }
     }
 
-    [AvaloniaFact]
-    public async Task OneAppsOwnSoundIsCapturedForTheStreamAndMovesTheMeter()
+    [AvaloniaTheory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task OneAppsOwnSoundIsCapturedForTheStreamDirectlyOrRoutedToAnotherOutput(bool routed)
     {
-        // A game by the name the app list always offers, playing a tone through the sound server.
-        Process.Start("pulseaudio", "--start --exit-idle-time=-1")!.WaitForExit();
+        // A game by the name the app list always offers, playing a tone through the sound server
+        // on the first of two outputs.
+        var modules = StartSoundWithTwoOutputs();
         var game = Path.Combine(Directory.CreateTempSubdirectory("game").FullName, "VRChat");
         File.CreateSymbolicLink(game, "/usr/bin/ffmpeg");
-        using var playing = Process.Start(game, "-loglevel quiet -re -f lavfi -i sine=frequency=440 -f pulse tone")!;
+        using var playing = Process.Start(game, "-loglevel quiet -re -f lavfi -i sine=frequency=440 -f pulse -device First tone")!;
         using var relay = StandIn.Relay();
         UseFfmpegTrusting(relay);
         try
@@ -373,12 +382,19 @@ public class MainWindowTests(StandIn standIn) : IClassFixture<StandIn>
             var apps = window.FindControl<ComboBox>("AppCombo")!;
             await Until(() => apps.Items.Any(app => app?.ToString() == "VRChat"));
             apps.SelectedItem = apps.Items.First(app => app?.ToString() == "VRChat");
+            window.FindControl<CheckBox>("RouteSecondaryCheck")!.IsChecked = routed;
+            window.FindControl<ComboBox>("SecondaryAudioDeviceCombo")!.SelectedItem = "Swap";
             Click(window, "Start");
             await Until(() => window.FindControl<TextBlock>("StatusText")!.Text == "Live");
             var meter = window.FindControl<TextBlock>("AudioLevelText")!;
             await Until(() => meter.Text is { Length: > 0 } level && level != "0%");
             Click(window, "Stop");
+            await Until(() => window.FindControl<TextBlock>("StatusText")!.Text == "Ready to stream");
         }
-        finally { playing.Kill(); }
+        finally
+        {
+            playing.Kill();
+            foreach (var module in modules) Process.Start("pactl", $"unload-module {module}")!.WaitForExit();
+        }
     }
 }

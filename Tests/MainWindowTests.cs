@@ -235,7 +235,7 @@ public class MainWindowTests(StandIn standIn) : IClassFixture<StandIn>
     }
 
     [AvaloniaFact]
-    public async Task ARegionIsSavedTheLicenceTermsShowAndDiagnosticsOpenOnAStoppedStream()
+    public async Task ARegionIsSavedTheLicenceTermsShowAndDiagnosticsTraceTheRelayPathOnAStoppedStream()
     {
         var window = Open();
         window.Show();
@@ -254,6 +254,8 @@ public class MainWindowTests(StandIn standIn) : IClassFixture<StandIn>
         Click(window, "Diagnostics");
         var diagnostics = await Dialog(window, "Belrevan diagnostics");
         Assert.Contains(diagnostics.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "Stream stopped");
+        Click(diagnostics, "Trace path");
+        await Until(() => diagnostics.GetLogicalDescendants().OfType<TextBox>().Any(t => t.Text?.StartsWith("Route to RTMPS endpoint 127.0.0.1:443") == true && t.Text.Contains(" 1  127.0.0.1")));
     }
 
     [AvaloniaFact]

@@ -38,7 +38,8 @@ public sealed class StandIn : IDisposable
 
     private StandIn(int port, params string[] options)
     {
-        Url = options.Contains("--plain") ? $"http://localhost:{port}" : "https://localhost";
+        var plain = options.Contains("--plain");
+        Url = plain ? $"http://localhost:{port}" : "https://localhost";
         var repo = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(repo, "stubs", "belrevan_server.py"))) repo = Path.GetDirectoryName(repo)!;
         var start = new ProcessStartInfo("python3") { RedirectStandardOutput = true };
@@ -47,8 +48,8 @@ public sealed class StandIn : IDisposable
         _server = Process.Start(start)!;
         _server.OutputDataReceived += (_, e) => { lock (Log) if (e.Data != null) Log.Add(e.Data); };
         _server.BeginOutputReadLine();
-        while (!Log.Any(line => line.Contains("stand-in on port"))) Thread.Sleep(50);
-        if (Url.StartsWith("http:")) return;
+        while (!HasLogged("stand-in on port")) Thread.Sleep(50);
+        if (plain) return;
         // The stand-in's own certificate is trusted for this user while it runs.
         _trusted = X509Certificate2.CreateFromPem(File.ReadAllText(Path.Combine(State, "cert.pem")));
         using var roots = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
@@ -57,10 +58,16 @@ public sealed class StandIn : IDisposable
     }
 
     /// <summary>
-    /// The relay and ingest on TLS port 443 of localhost, where the bundled regions point. No other
-    /// test starts one, so there no relay is reachable.
+    /// The relay and ingest on TLS port 443 of localhost, where the bundled regions point. Only the
+    /// tests that start one reach a relay; in the others none is reachable.
     /// </summary>
     public static StandIn Relay() => new(443);
+
+    /// <summary>Whether the stand-in has printed a line holding this text; the lock keeps its reader from adding meanwhile.</summary>
+    public bool HasLogged(string text)
+    {
+        lock (Log) return Log.Any(line => line.Contains(text));
+    }
 
     private static int FreePort()
     {
@@ -144,7 +151,7 @@ public class MainWindowTests(StandIn standIn) : IClassFixture<StandIn>
         Fill(signIn, "tester@example.com", "hunter2hunter2");
         Click(signIn, "Sign in");
         await Until(() => signIn.GetLogicalDescendants().OfType<Button>().Any(b => b.IsEffectivelyVisible && Equals(b.Content, "Verify")));
-        await Until(() => standIn.Log.Any(line => line.Contains("two-factor code for tester@example.com")));
+        await Until(() => standIn.HasLogged("two-factor code for tester@example.com"));
         string code;
         lock (standIn.Log) code = standIn.Log.Last(line => line.Contains("two-factor code"))[^6..];
         Fill(signIn, code);

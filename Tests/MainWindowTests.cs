@@ -40,10 +40,8 @@ public sealed class StandIn : IDisposable
     {
         var plain = options.Contains("--plain");
         Url = plain ? $"http://localhost:{port}" : "https://localhost";
-        var repo = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(repo, "stubs", "belrevan_server.py"))) repo = Path.GetDirectoryName(repo)!;
         var start = new ProcessStartInfo("python3") { RedirectStandardOutput = true };
-        foreach (var arg in new[] { "-u", Path.Combine(repo, "stubs", "belrevan_server.py"), "--port", $"{port}", "--state", State }.Concat(options))
+        foreach (var arg in new[] { "-u", Path.Combine(Stubs, "belrevan_server.py"), "--port", $"{port}", "--state", State }.Concat(options))
             start.ArgumentList.Add(arg);
         _server = Process.Start(start)!;
         _server.OutputDataReceived += (_, e) => { lock (Log) if (e.Data != null) Log.Add(e.Data); };
@@ -63,13 +61,24 @@ public sealed class StandIn : IDisposable
     /// </summary>
     public static StandIn Relay() => new(443);
 
+    /// <summary>The repository's stubs/ folder, found above the test's own folder.</summary>
+    internal static string Stubs
+    {
+        get
+        {
+            var repo = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(repo, "stubs"))) repo = Path.GetDirectoryName(repo)!;
+            return Path.Combine(repo, "stubs");
+        }
+    }
+
     /// <summary>Whether the stand-in has printed a line holding this text; the lock keeps its reader from adding meanwhile.</summary>
     public bool HasLogged(string text)
     {
         lock (Log) return Log.Any(line => line.Contains(text));
     }
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -101,7 +110,7 @@ public class MainWindowTests(StandIn standIn) : IClassFixture<StandIn>
         return new MainWindow();
     }
 
-    private static async Task Until(Func<bool> done)
+    internal static async Task Until(Func<bool> done)
     {
         for (var i = 0; i < 400 && !done(); i++)
         {
@@ -117,7 +126,7 @@ public class MainWindowTests(StandIn standIn) : IClassFixture<StandIn>
         return owner.OwnedWindows.First(w => w.Title == title);
     }
 
-    private static void Click(Window window, string label)
+    internal static void Click(Window window, string label)
     {
         Button? Find() => window.GetLogicalDescendants().OfType<Button>().FirstOrDefault(b => b.IsEffectivelyVisible && Equals(b.Content, label));
         for (var i = 0; i < 100 && Find() == null; i++)

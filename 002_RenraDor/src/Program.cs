@@ -120,7 +120,7 @@ internal static class Program
         return new PreparedUpdate(staging, appExe, parentPid, appId, displayName);
     }
 
-    /// <summary>Starts the updater again in apply mode; it waits for the app and this process.</summary>
+    /// <summary>Starts the updater again in apply mode; it waits for the app to exit.</summary>
     internal static void StartApply(PreparedUpdate prepared)
     {
         var start = new ProcessStartInfo { FileName = Environment.ProcessPath!, UseShellExecute = false };
@@ -140,8 +140,12 @@ internal static class Program
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             // A replaced file keeps its mode off Windows, so the app stays executable.
             UnixFileMode? mode = !OperatingSystem.IsWindows() && File.Exists(target) ? File.GetUnixFileMode(target) : null;
-            File.Copy(file, target, overwrite: true);
-            if (mode is { } keep && !OperatingSystem.IsWindows()) File.SetUnixFileMode(target, keep);
+            // The new file is written beside the old one and renamed over it, which replaces even a
+            // running file (this updater's own) and a link rather than the file it points to.
+            var incoming = target + ".update";
+            File.Copy(file, incoming, overwrite: true);
+            if (mode is { } keep && !OperatingSystem.IsWindows()) File.SetUnixFileMode(incoming, keep);
+            File.Move(incoming, target, overwrite: true);
         }
         Process.Start(new ProcessStartInfo { FileName = appExe, WorkingDirectory = appDir, UseShellExecute = false });
     }

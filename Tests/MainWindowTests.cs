@@ -40,10 +40,7 @@ public sealed class StandIn : IDisposable
     {
         var plain = options.Contains("--plain");
         Url = plain ? $"http://localhost:{port}" : "https://localhost";
-        var start = new ProcessStartInfo("python3") { RedirectStandardOutput = true };
-        foreach (var arg in new[] { "-u", Path.Combine(Stubs, "belrevan_server.py"), "--port", $"{port}", "--state", State }.Concat(options))
-            start.ArgumentList.Add(arg);
-        _server = Process.Start(start)!;
+        _server = StartStub("belrevan_server.py", new[] { "--port", $"{port}", "--state", State }.Concat(options));
         _server.OutputDataReceived += (_, e) => { lock (Log) if (e.Data != null) Log.Add(e.Data); };
         _server.BeginOutputReadLine();
         while (!HasLogged("stand-in on port")) Thread.Sleep(50);
@@ -61,15 +58,15 @@ public sealed class StandIn : IDisposable
     /// </summary>
     public static StandIn Relay() => new(443);
 
-    /// <summary>The repository's stubs/ folder, found above the test's own folder.</summary>
-    internal static string Stubs
+    /// <summary>Starts a Python stand-in from the repository's stubs/ folder, found above the test's own folder, reading its output.</summary>
+    internal static Process StartStub(string script, IEnumerable<string> args)
     {
-        get
-        {
-            var repo = AppContext.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(repo, "stubs"))) repo = Path.GetDirectoryName(repo)!;
-            return Path.Combine(repo, "stubs");
-        }
+        var repo = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(repo, "stubs"))) repo = Path.GetDirectoryName(repo)!;
+        var start = new ProcessStartInfo("python3") { RedirectStandardOutput = true };
+        foreach (var arg in new[] { "-u", Path.Combine(repo, "stubs", script) }.Concat(args))
+            start.ArgumentList.Add(arg);
+        return Process.Start(start)!;
     }
 
     /// <summary>Whether the stand-in has printed a line holding this text; the lock keeps its reader from adding meanwhile.</summary>

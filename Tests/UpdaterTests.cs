@@ -20,10 +20,7 @@ public class UpdaterTests
             foreach (var (name, content) in files) File.WriteAllBytes(Path.Combine(package, name), content);
             var port = StandIn.FreePort();
             ManifestUrl = $"http://127.0.0.1:{port}/update/manifest.json";
-            var start = new ProcessStartInfo("python3") { RedirectStandardOutput = true };
-            foreach (var arg in new[] { "-u", Path.Combine(StandIn.Stubs, "update_server.py"), "--port", $"{port}", "--package", package }.Concat(options))
-                start.ArgumentList.Add(arg);
-            _server = Process.Start(start)!;
+            _server = StandIn.StartStub("update_server.py", new[] { "--port", $"{port}", "--package", package }.Concat(options));
             while (_server.StandardOutput.ReadLine()?.StartsWith("update stand-in on port") == false) { }
         }
 

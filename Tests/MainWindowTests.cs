@@ -1,7 +1,9 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
+using System.Text.RegularExpressions;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
@@ -409,6 +411,53 @@ public class MainWindowTests(StandIn standIn) : IClassFixture<StandIn>
         finally
         {
             playing.Kill();
+            foreach (var module in modules) Process.Start("pactl", $"unload-module {module}")!.WaitForExit();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task DesktopWithoutVrchatStreamsTheOtherAppsSoundAndNotVrchats()
+    {
+        var modules = StartSoundWithTwoOutputs();
+        var game = Path.Combine(Directory.CreateTempSubdirectory("game").FullName, "VRChat");
+        File.CreateSymbolicLink(game, "/usr/bin/ffmpeg");
+        Process Tone(string player, int hz) => Process.Start(player, $"-loglevel quiet -re -f lavfi -i sine=frequency={hz} -f pulse -device First tone")!;
+        using var vrchat = Tone(game, 880);
+        Process? other = null;
+        using var relay = StandIn.Relay();
+        UseFfmpegTrusting(relay);
+        try
+        {
+            var window = Open();
+            window.Show();
+            window.FindControl<ComboBox>("AudioModeCombo")!.SelectedIndex = (int)AudioMode.DesktopExcludeVrchat;
+            Click(window, "Start");
+            await Until(() => window.FindControl<TextBlock>("StatusText")!.Text == "Live");
+            var live = Path.Combine(relay.State, "live");
+            await Until(() => Directory.EnumerateFiles(live, "index.m3u8", SearchOption.AllDirectories).Any());
+            var playlist = Directory.EnumerateFiles(live, "index.m3u8", SearchOption.AllDirectories).First();
+            // The number of segments the relay's playlist has listed so far.
+            int Segments() => Regex.Matches(File.ReadAllText(playlist), @"index(\d+)\.m4s").Select(m => int.Parse(m.Groups[1].Value) + 1).LastOrDefault();
+            var before = Segments();
+            // Another app that starts playing once the stream is live is heard too.
+            other = Tone("ffmpeg", 660);
+            await Until(() => Segments() >= before + 3);
+            // The segments so far, read as a finished playlist.
+            File.WriteAllText(playlist + ".ended.m3u8", File.ReadAllText(playlist) + "#EXT-X-ENDLIST\n");
+            // The stream's mean level within a narrow band around each tone.
+            double Level(int hz)
+            {
+                var probe = Process.Start(new ProcessStartInfo("ffmpeg", $"-i {playlist}.ended.m3u8 -af {string.Concat(Enumerable.Repeat($"bandpass=f={hz}:width_type=h:w=40,", 3))}volumedetect -f null -") { RedirectStandardError = true })!;
+                return double.Parse(Regex.Match(probe.StandardError.ReadToEnd(), @"mean_volume: (-?[\d.]+) dB").Groups[1].Value, CultureInfo.InvariantCulture);
+            }
+            var (heard, vrchats) = (Level(660), Level(880));
+            Assert.True(heard > -40 && vrchats < heard - 30, $"660 Hz at {heard} dB, 880 Hz at {vrchats} dB");
+            Click(window, "Stop");
+        }
+        finally
+        {
+            vrchat.Kill();
+            other?.Kill();
             foreach (var module in modules) Process.Start("pactl", $"unload-module {module}")!.WaitForExit();
         }
     }

@@ -1,18 +1,25 @@
 /*
  * Stand-in, off Windows, for ProcessLoopbackCapture (Windows process loopback through
- * ActivateAudioInterfaceAsync and IAudioClient, which only Windows has). It records the target
- * process's own PulseAudio stream (or, with includeProcessTree, one of its child processes') with
- * parec --monitor-stream, as 48 kHz stereo s16le like the Windows capture, and raises DataAvailable
- * for each read and Error once if recording ends while it was wanted.
+ * ActivateAudioInterfaceAsync and IAudioClient, which only Windows has). It records PulseAudio
+ * streams with parec --monitor-stream, as 48 kHz stereo s16le like the Windows capture.
+ * With includeProcessTree it records the target process's own stream (or one of its child
+ * processes'). Without it, as the Windows exclusion mode, it records the stream of every other
+ * process, on any output, and mixes them every 10 ms; it looks for streams again every 250 ms, so
+ * an app that starts playing later is heard too. It raises DataAvailable for each read or mix, and
+ * Error once if recording (or, when excluding, the sound server) ends while it was wanted.
  */
 using System.Diagnostics;
+using System.Runtime.InteropServices;
+using System.Text.Json;
 using NAudio.CoreAudioApi;
 
 namespace BraroLix;
 
 public sealed class ProcessLoopbackCapture : IDisposable
 {
-    private readonly Process _parec;
+    private const int ChunkBytes = 1920; // 10 ms of 48 kHz stereo s16le
+    private readonly Dictionary<string, (Process Parec, List<byte> Pending)> _streams = [];
+    private readonly Action<string>? _log;
     private volatile bool _running = true;
 
     public event Action<byte[]>? DataAvailable;
@@ -23,22 +30,25 @@ public sealed class ProcessLoopbackCapture : IDisposable
 
     private ProcessLoopbackCapture(string sinkInput, Action<string>? log)
     {
-        var start = new ProcessStartInfo("parec") { RedirectStandardOutput = true };
-        foreach (var arg in new[] { "--monitor-stream=" + sinkInput, "--raw", "--format=s16le", "--rate=48000", "--channels=2", "--latency-msec=10" })
-            start.ArgumentList.Add(arg);
-        _parec = Process.Start(start)!;
-        log?.Invoke($"[AppLoopback] Recording PulseAudio stream {sinkInput}.");
-        new Thread(Read) { IsBackground = true }.Start();
+        _log = log;
+        Follow(sinkInput, data => DataAvailable?.Invoke(data), () => { if (_running) Error?.Invoke("The app's audio stream ended."); });
+    }
+
+    private ProcessLoopbackCapture(int excludedPid, Action<string>? log)
+    {
+        _log = log;
+        new Thread(() => MixAllBut(excludedPid)) { IsBackground = true }.Start();
     }
 
     public static async Task<ProcessLoopbackCapture> StartAsync(
         int targetPid, bool includeProcessTree, CancellationToken ct, Action<string>? log = null)
     {
         ct.ThrowIfCancellationRequested();
-        var pids = includeProcessTree ? ProcessTree(targetPid) : [targetPid];
+        if (!includeProcessTree) return await Task.FromResult(new ProcessLoopbackCapture(targetPid, log));
+        var pids = ProcessTree(targetPid);
         var input = Pulse.List("sink-inputs").FirstOrDefault(i =>
             int.TryParse(Pulse.Property(i, "application.process.id"), out var pid) && pids.Contains(pid));
-        if (input.ValueKind == System.Text.Json.JsonValueKind.Undefined)
+        if (input.ValueKind == JsonValueKind.Undefined)
             throw new AppAudioSessionMissingException($"Process {targetPid} is not playing audio.");
         return await Task.FromResult(new ProcessLoopbackCapture(input.GetProperty("index").GetInt32().ToString(), log));
     }
@@ -57,28 +67,92 @@ public sealed class ProcessLoopbackCapture : IDisposable
         return tree;
     }
 
-    private void Read()
+    /// <summary>Records one stream on its own thread until it ends or Stop kills it; with no deliver, keeps what it reads for the mix.</summary>
+    private void Follow(string sinkInput, Action<byte[]>? deliver, Action? ended = null)
     {
-        var buffer = new byte[1920];
-        int read;
-        try
+        var start = new ProcessStartInfo("parec") { RedirectStandardOutput = true };
+        foreach (var arg in new[] { "--monitor-stream=" + sinkInput, "--raw", "--format=s16le", "--rate=48000", "--channels=2", "--latency-msec=10" })
+            start.ArgumentList.Add(arg);
+        var parec = Process.Start(start)!;
+        _log?.Invoke($"[AppLoopback] Recording PulseAudio stream {sinkInput}.");
+        var pending = new List<byte>();
+        _streams[sinkInput] = (parec, pending);
+        new Thread(() =>
         {
-            while ((read = _parec.StandardOutput.BaseStream.Read(buffer, 0, buffer.Length)) > 0) DataAvailable?.Invoke(buffer[..read]);
+            var buffer = new byte[ChunkBytes];
+            int read;
+            try
+            {
+                while ((read = parec.StandardOutput.BaseStream.Read(buffer, 0, buffer.Length)) > 0)
+                    if (deliver is not null) deliver(buffer[..read]);
+                    // At most 100 ms waits for the mix; older sound is dropped, a whole frame at a time.
+                    else lock (_streams) { pending.AddRange(buffer[..read]); if (pending.Count > 19200) pending.RemoveRange(0, (pending.Count - 19200 + 3) & ~3); }
+            }
+            // Stop may kill parec before the first read or during one that is waiting.
+            catch (Exception e) when (e is IOException or ObjectDisposedException) { }
+            lock (_streams) _streams.Remove(sinkInput);
+            parec.Dispose();
+            ended?.Invoke();
+        }) { IsBackground = true }.Start();
+    }
+
+    /// <summary>Records each stream played by a process outside the excluded tree, and sends their mix in real time.</summary>
+    private void MixAllBut(int excludedPid)
+    {
+        var clock = Stopwatch.StartNew();
+        for (long chunks = 0, nextScan = 0; _running;)
+        {
+            if (clock.ElapsedMilliseconds >= nextScan)
+            {
+                if (!FollowStreams(excludedPid))
+                {
+                    if (_running) Error?.Invoke("The sound server ended.");
+                    return;
+                }
+                nextScan += 250;
+            }
+            if (chunks * 10 > clock.ElapsedMilliseconds) { Thread.Sleep(2); continue; }
+            var mix = new int[ChunkBytes / 2];
+            lock (_streams)
+                // A stream with less than a chunk waiting sits this one out, so it keeps a chunk in hand after.
+                foreach (var (_, pending) in _streams.Values.Where(s => s.Pending.Count >= ChunkBytes))
+                {
+                    var samples = MemoryMarshal.Cast<byte, short>(CollectionsMarshal.AsSpan(pending)[..ChunkBytes]);
+                    for (var i = 0; i < mix.Length; i++) mix[i] += samples[i];
+                    pending.RemoveRange(0, ChunkBytes);
+                }
+            var chunk = new byte[ChunkBytes];
+            for (var i = 0; i < mix.Length; i++) BitConverter.TryWriteBytes(chunk.AsSpan(i * 2), (short)Math.Clamp(mix[i], short.MinValue, short.MaxValue));
+            chunks++;
+            DataAvailable?.Invoke(chunk);
         }
-        // Dispose may come before the first read or end one that is waiting.
-        catch (Exception e) when (e is IOException or ObjectDisposedException) { }
-        if (_running) Error?.Invoke("The app's audio stream ended.");
+    }
+
+    /// <summary>Starts recording streams that are new and played outside the excluded tree; false when the sound server is gone.</summary>
+    private bool FollowStreams(int excludedPid)
+    {
+        if (Pulse.Run("-f", "json", "list", "sink-inputs") is not { } json) return false;
+        var excluded = ProcessTree(excludedPid);
+        foreach (var input in JsonDocument.Parse(json).RootElement.EnumerateArray())
+        {
+            var index = input.GetProperty("index").GetInt32().ToString();
+            if (!int.TryParse(Pulse.Property(input, "application.process.id"), out var pid) || excluded.Contains(pid)) continue;
+            lock (_streams)
+            {
+                if (!_running || _streams.ContainsKey(index)) continue;
+                Follow(index, null);
+            }
+        }
+        return true;
     }
 
     public void Stop()
     {
         _running = false;
-        try { _parec.Kill(); } catch (InvalidOperationException) { }
+        lock (_streams)
+            foreach (var (parec, _) in _streams.Values)
+                try { parec.Kill(); } catch (InvalidOperationException) { }
     }
 
-    public void Dispose()
-    {
-        Stop();
-        _parec.Dispose();
-    }
+    public void Dispose() => Stop();
 }

@@ -334,6 +334,13 @@ public class MainWindowTests(StandIn standIn) : IClassFixture<StandIn>
         // The relay's signed telemetry reports each HLS segment as it is ready.
         var hls = window.FindControl<TextBlock>("HlsTelemetryText")!;
         await Until(() => hls.Text == "HLS: live" || hls.Text?.EndsWith("s ready") == true);
+        // The relay's signed pipeline status fills the diagnostics' ingest card; no RTSP reader is connected.
+        Click(window, "Diagnostics");
+        var diagnostics = await Dialog(window, "Belrevan diagnostics");
+        string?[] Card(string title) => ((Panel)diagnostics.GetLogicalDescendants().OfType<TextBlock>().First(t => t.Text == title).Parent!).Children.OfType<TextBlock>().Select(t => t.Text).ToArray();
+        await Until(() => Card("MediaMTX ingest") is [_, var age, var rate, _] && Regex.IsMatch(age!, @"^\d+ ms$") && Regex.IsMatch(rate!, @"^\d.*bps · clock RTT"));
+        Assert.Equal("No viewer", Card("RTSP output")[1]);
+        diagnostics.Close();
         // An encoder that dies is started again on its own.
         foreach (var encoder in Process.GetProcessesByName("ffmpeg").Where(p => File.ReadAllText($"/proc/{p.Id}/cmdline").Contains("-ca_file"))) encoder.Kill();
         await Until(() => status.Text?.StartsWith("Reconnecting") == true);

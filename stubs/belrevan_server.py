@@ -7,7 +7,9 @@
   device" sets a cookie that skips it next time. The licence always refuses: every account is Lite.
 - Relay: regions catalog, health, stream policy, stream registration (checks the publish token),
   stats, telemetry tokens and the telemetry WebSocket (checks each heartbeat's HMAC signature and
-  answers with signed HLS segment and clock packets), and the HLS watch link /<key>/index.m3u8.
+  answers with signed HLS segment and clock packets, and a signed pipeline status worked out from
+  its ingest's own counters for the key: time since bytes last arrived and bytes over the last
+  second; it serves no RTSP, so no readers), and the HLS watch link /<key>/index.m3u8.
 - Ingest: an RTMPS publish on the same port (told apart by its first byte) is handed to a local
   ffmpeg listener that writes HLS to <state>/live/<key>/.
 - Developer notice: /belrevan/notice.json from <state>/notice.json.
@@ -46,6 +48,7 @@ csrf_tokens = set()
 installs = {}          # installId -> account id
 telemetry_tokens = {}  # stream key -> token
 live = set()           # stream keys being published
+ingest_seen = {}       # stream key -> [(time, bytes)] received by the ingest over the last second
 
 
 STORE = os.path.join(args.state, "accounts.json")
@@ -274,7 +277,7 @@ class Telemetry:
         self.http, self.key = http, query.get("key", [""])[0]
         self.token = telemetry_tokens.get(self.key)
         self.ok = self.token is not None and hmac.compare_digest(self.token, query.get("token", [""])[0])
-        self.sent = 0
+        self.sent = self.pipeline_sent = 0
 
     def send(self, payload):
         data = json.dumps(payload).encode()
@@ -323,6 +326,7 @@ class Telemetry:
                     log("telemetry: heartbeat with a bad signature refused")
                     continue
                 self.segments(now)
+                self.pipeline(now)
             elif msg.get("type") == "client_info":
                 log("telemetry client:", msg.get("appVersion"), msg.get("tier"), msg.get("mode"), msg.get("encoder"))
 
@@ -339,6 +343,17 @@ class Telemetry:
             end = int(sum(lengths[: self.sent - first]) * 1000)
             self.send({"type": "hls_segment_ready", "key": self.key, "seq": self.sent, "mediaEndMs": end, "serverTimeMs": now,
                        "serverReadyDelayMs": 0, "sig": sign(self.token, f"{self.key}|{self.sent}|{end}|{now}|0")})
+
+    def pipeline(self, now):
+        with lock:
+            seen = list(ingest_seen.get(self.key, ()))
+        if not seen:
+            return
+        self.pipeline_sent += 1
+        status = {"seq": self.pipeline_sent, "serverTimeMs": now, "ingestAgeMs": now - int(seen[-1][0] * 1000), "rtspAgeMs": -1,
+                  "ingestBps": sum(n for t, n in seen if t * 1000 >= now - 1000), "rtspPps": 0, "readers": 0}
+        self.send({"type": "pipeline_status", "key": self.key, **status,
+                   "sig": sign(self.token, "|".join(map(str, ["pipeline", self.key, *status.values()])))})
 
 
 def ingest(conn, first):
@@ -389,6 +404,12 @@ def ingest(conn, first):
                     os.symlink(out, link)
                     live.add(key)
                     log("ingest started for", key)
+            if key is not None:
+                with lock:
+                    seen = ingest_seen.setdefault(key, [])
+                    seen.append((now := time.time(), len(chunk)))
+                    while seen[0][0] < now - 1:
+                        del seen[0]
             local.sendall(chunk)
             chunk = conn.recv(65536)
     except OSError:

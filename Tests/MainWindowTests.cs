@@ -319,6 +319,18 @@ public class MainWindowTests(StandIn standIn) : IClassFixture<StandIn>
         return [Output("First"), Output("Swap")];
     }
 
+    /// <summary>Plays a sine tone on an output until killed, from player: ffmpeg, or a link to it.</summary>
+    private static Process Tone(string sink, int hz = 440, string player = "ffmpeg") =>
+        Process.Start(player, $"-loglevel quiet -re -f lavfi -i sine=frequency={hz} -f pulse -device {sink} tone")!;
+
+    /// <summary>A link to ffmpeg by the name the app list always offers.</summary>
+    private static string LinkNamedVrchat()
+    {
+        var game = Path.Combine(Directory.CreateTempSubdirectory("game").FullName, "VRChat");
+        File.CreateSymbolicLink(game, "/usr/bin/ffmpeg");
+        return game;
+    }
+
     [AvaloniaFact]
     public async Task GoingLivePublishesTheScreenToTheRelayAsHlsAndStopReturnsToReady()
     {
@@ -355,7 +367,6 @@ public class MainWindowTests(StandIn standIn) : IClassFixture<StandIn>
     {
         // A tone on the first of two outputs.
         var modules = StartSoundWithTwoOutputs();
-        Process Tone(string sink) => Process.Start("ffmpeg", $"-loglevel quiet -re -f lavfi -i sine=frequency=440 -f pulse -device {sink} tone")!;
         var tone = Tone("First");
         using var relay = StandIn.Relay();
         UseFfmpegTrusting(relay);
@@ -393,9 +404,7 @@ public class MainWindowTests(StandIn standIn) : IClassFixture<StandIn>
         // A game by the name the app list always offers, playing a tone through the sound server
         // on the first of two outputs.
         var modules = StartSoundWithTwoOutputs();
-        var game = Path.Combine(Directory.CreateTempSubdirectory("game").FullName, "VRChat");
-        File.CreateSymbolicLink(game, "/usr/bin/ffmpeg");
-        using var playing = Process.Start(game, "-loglevel quiet -re -f lavfi -i sine=frequency=440 -f pulse -device First tone")!;
+        using var playing = Tone("First", player: LinkNamedVrchat());
         using var relay = StandIn.Relay();
         UseFfmpegTrusting(relay);
         try
@@ -426,10 +435,7 @@ public class MainWindowTests(StandIn standIn) : IClassFixture<StandIn>
     public async Task DesktopWithoutVrchatStreamsTheOtherAppsSoundAndNotVrchats()
     {
         var modules = StartSoundWithTwoOutputs();
-        var game = Path.Combine(Directory.CreateTempSubdirectory("game").FullName, "VRChat");
-        File.CreateSymbolicLink(game, "/usr/bin/ffmpeg");
-        Process Tone(string player, int hz) => Process.Start(player, $"-loglevel quiet -re -f lavfi -i sine=frequency={hz} -f pulse -device First tone")!;
-        using var vrchat = Tone(game, 880);
+        using var vrchat = Tone("First", 880, LinkNamedVrchat());
         Process? other = null;
         using var relay = StandIn.Relay();
         UseFfmpegTrusting(relay);
@@ -447,7 +453,7 @@ public class MainWindowTests(StandIn standIn) : IClassFixture<StandIn>
             int Segments() => Regex.Matches(File.ReadAllText(playlist), @"index(\d+)\.m4s").Select(m => int.Parse(m.Groups[1].Value) + 1).LastOrDefault();
             var before = Segments();
             // Another app that starts playing once the stream is live is heard too.
-            other = Tone("ffmpeg", 660);
+            other = Tone("First", 660);
             await Until(() => Segments() >= before + 3);
             // The segments so far, read as a finished playlist.
             File.WriteAllText(playlist + ".ended.m3u8", File.ReadAllText(playlist) + "#EXT-X-ENDLIST\n");

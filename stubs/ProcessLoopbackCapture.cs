@@ -4,7 +4,7 @@
  * streams with parec --monitor-stream, as 48 kHz stereo s16le like the Windows capture.
  * With includeProcessTree it records the target process's own stream (or one of its child
  * processes'). Without it, as the Windows exclusion mode, it records the stream of every other
- * process, on any output, and mixes them every 10 ms; it looks for streams again every 250 ms, so
+ * process, on any output, and mixes them every 10 ms; it looks for new streams every 250 ms, so
  * an app that starts playing later is heard too. It raises DataAvailable for each read or mix, and
  * Error once if recording (or, when excluding, the sound server) ends while it was wanted.
  */
@@ -18,6 +18,7 @@ namespace BraroLix;
 public sealed class ProcessLoopbackCapture : IDisposable
 {
     private const int ChunkBytes = 1920; // 10 ms of 48 kHz stereo s16le
+    private const int MostPendingBytes = ChunkBytes * 10;
     private readonly Dictionary<string, (Process Parec, List<byte> Pending)> _streams = [];
     private readonly Action<string>? _log;
     private volatile bool _running = true;
@@ -37,7 +38,14 @@ public sealed class ProcessLoopbackCapture : IDisposable
     private ProcessLoopbackCapture(int excludedPid, Action<string>? log)
     {
         _log = log;
-        new Thread(() => MixAllBut(excludedPid)) { IsBackground = true }.Start();
+        // Looking for streams starts pactl, so it runs beside the mix rather than in its 10 ms beat.
+        var scanning = new Thread(() =>
+        {
+            while (_running && FollowStreams(excludedPid)) Thread.Sleep(250);
+            if (_running) Error?.Invoke("The sound server ended.");
+        }) { IsBackground = true };
+        scanning.Start();
+        new Thread(() => Mix(scanning)) { IsBackground = true }.Start();
     }
 
     public static async Task<ProcessLoopbackCapture> StartAsync(
@@ -86,7 +94,7 @@ public sealed class ProcessLoopbackCapture : IDisposable
                 while ((read = parec.StandardOutput.BaseStream.Read(buffer, 0, buffer.Length)) > 0)
                     if (deliver is not null) deliver(buffer[..read]);
                     // At most 100 ms waits for the mix; older sound is dropped, a whole frame at a time.
-                    else lock (_streams) { pending.AddRange(buffer[..read]); if (pending.Count > 19200) pending.RemoveRange(0, (pending.Count - 19200 + 3) & ~3); }
+                    else lock (_streams) { pending.AddRange(buffer[..read]); if (pending.Count > MostPendingBytes) pending.RemoveRange(0, (pending.Count - MostPendingBytes + 3) & ~3); }
             }
             // Stop may kill parec before the first read or during one that is waiting.
             catch (Exception e) when (e is IOException or ObjectDisposedException) { }
@@ -96,21 +104,12 @@ public sealed class ProcessLoopbackCapture : IDisposable
         }) { IsBackground = true }.Start();
     }
 
-    /// <summary>Records each stream played by a process outside the excluded tree, and sends their mix in real time.</summary>
-    private void MixAllBut(int excludedPid)
+    /// <summary>Sends the mix of the streams being recorded in real time, while streams are still looked for.</summary>
+    private void Mix(Thread scanning)
     {
         var clock = Stopwatch.StartNew();
-        for (long chunks = 0, nextScan = 0; _running;)
+        for (long chunks = 0; _running && scanning.IsAlive;)
         {
-            if (clock.ElapsedMilliseconds >= nextScan)
-            {
-                if (!FollowStreams(excludedPid))
-                {
-                    if (_running) Error?.Invoke("The sound server ended.");
-                    return;
-                }
-                nextScan += 250;
-            }
             if (chunks * 10 > clock.ElapsedMilliseconds) { Thread.Sleep(2); continue; }
             var mix = new int[ChunkBytes / 2];
             lock (_streams)

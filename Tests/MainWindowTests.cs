@@ -150,6 +150,8 @@ public class MainWindowTests(StandIn standIn) : IClassFixture<StandIn>
         window.Show();
         Click(await Dialog(window, "Mochi Account for streaming"), "Create account");
         var register = await Dialog(window, "Create a Mochi Account");
+        // Typing starts in the first field, the display name.
+        await Until(() => register.FocusManager?.GetFocusedElement() == register.GetLogicalDescendants().OfType<TextBox>().First());
         Fill(register, "Tester", "tester@example.com", "hunter2hunter2", "hunter2hunter2");
         Click(register, "Create account");
         var signIn = await Dialog(window, "Sign in to Mochi Account");

@@ -60,14 +60,16 @@ public class RelayAndAudioTests
     private sealed class Runner(params string[] codes) : IAudioRouteRunner
     {
         public readonly List<string> Calls = new();
+        public TimeSpan RestoreDelay;
         private int _next;
 
-        public Task<AudioRouteResult> RunAsync(string device, string target, string operation, TimeSpan timeout,
+        public async Task<AudioRouteResult> RunAsync(string device, string target, string operation, TimeSpan timeout,
             CancellationToken cancellationToken, int originalPid = 0)
         {
             Calls.Add($"{operation} {device} {target}");
             var code = codes[Math.Min(_next++, codes.Length - 1)];
-            return Task.FromResult(new AudioRouteResult(code == "success", false, null, 1, code));
+            if (operation == "RESTORE") await Task.Delay(RestoreDelay);
+            return new AudioRouteResult(code == "success", false, null, 1, code);
         }
     }
 
@@ -90,5 +92,20 @@ public class RelayAndAudioTests
         Assert.Equal(AudioRoutingManager.NoAudioSessionCode, await routes.RouteWithReasonAsync(7, "second", CancellationToken.None));
         Assert.Equal("game.exe", routes.RoutedProcess);
         Assert.Equal("error", await routes.RouteWithReasonAsync(7, " ", CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task AStopThatWaitsBehindAStartRestoresTheRouteThatStartSets()
+    {
+        var runner = new Runner("success") { RestoreDelay = TimeSpan.FromMilliseconds(700) };
+        var routes = new AudioRoutingManager(runner, pid => $"app{pid}.exe", TimeSpan.FromMilliseconds(100));
+        Assert.Null(await routes.RouteWithReasonAsync(1, "second", CancellationToken.None));
+        // The second start holds the lock while it undoes the first route, so the stop times out.
+        var start = routes.RouteWithReasonAsync(2, "second", CancellationToken.None);
+        Assert.False(await routes.RestoreAsync());
+        Assert.Null(await start);
+        await routes.RetryTask;
+        Assert.Null(routes.RoutedProcess);
+        Assert.Equal("RESTORE DefaultRenderDevice app2.exe", runner.Calls[^1]);
     }
 }

@@ -122,6 +122,11 @@ internal sealed class AudioRoutingManager
     /// existing loop adopts the newest value.
     /// </summary>
     private long _retryGeneration;
+    /// <summary>
+    /// Counts ScheduleRetry calls, so a loop that is leaving can tell that a retry was asked for
+    /// after it last looked.
+    /// </summary>
+    private long _retryRequests;
 
     // Awaitable handle to the background RESTORE retry, so callers and tests can
     // observe its completion; production callers simply fire and forget. Always
@@ -194,6 +199,10 @@ internal sealed class AudioRoutingManager
         {
             // An empty endpoint fails before any state changes.
             if (string.IsNullOrWhiteSpace(endpoint)) return "error";
+            // Bumping the generation makes any pending retry for the previous route exit without
+            // acting. It is bumped before the previous route is undone, so a RESTORE that timed out
+            // behind this SET retries for the route this SET records.
+            Interlocked.Increment(ref _routeGeneration);
             // A previous route must be undone first. If that restore fails, the new SET is refused
             // and the old route stays recorded.
             if (_routedProcess is not null && !await RestoreCurrentAsync().ConfigureAwait(false)) return "error";
@@ -201,9 +210,6 @@ internal sealed class AudioRoutingManager
             // The target is recorded before the native call, so a SET that fails or times out can
             // still be restored later.
             var target = _resolveTarget(pid);
-            // Bumping the generation makes any pending retry for the previous route exit without
-            // acting.
-            Interlocked.Increment(ref _routeGeneration);
             _routedPid = pid;
             Volatile.Write(ref _routedProcess, target);
 
@@ -293,10 +299,12 @@ internal sealed class AudioRoutingManager
         // The generation is stored before the running check, so an already running loop picks it
         // up.
         Interlocked.Exchange(ref _retryGeneration, generation);
+        Interlocked.Increment(ref _retryRequests);
         // A loop is already running; it will use the generation just stored.
         if (Interlocked.Exchange(ref _retryRunning, 1) == 1) return;
         RetryTask = Task.Run(async () =>
         {
+            var seenRequests = Interlocked.Read(ref _retryRequests);
             try
             {
                 // Each attempt sleeps first, so with the defaults the first retry comes 2 s after
@@ -308,6 +316,7 @@ internal sealed class AudioRoutingManager
                     if (!await _operation.WaitAsync(0).ConfigureAwait(false)) continue; // Start/Stop busy; try again
                     try
                     {
+                        seenRequests = Interlocked.Read(ref _retryRequests);
                         // Exits without acting if nothing is routed any more or a SET happened
                         // since scheduling. For example, scheduled at generation 3, a new Start
                         // bumps it to 4 and the loop leaves the new route alone.
@@ -329,7 +338,12 @@ internal sealed class AudioRoutingManager
             {
                 WriteLog("[AudioRoute] RESTORE retry error: " + ex.GetType().Name + ".");
             }
-            finally { Volatile.Write(ref _retryRunning, 0); }
+            finally
+            {
+                Volatile.Write(ref _retryRunning, 0);
+                // A retry asked for after the loop last looked found the flag still set; it runs now.
+                if (Interlocked.Read(ref _retryRequests) != seenRequests) ScheduleRetry(Interlocked.Read(ref _retryGeneration));
+            }
         });
     }
 }

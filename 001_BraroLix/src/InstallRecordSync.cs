@@ -24,14 +24,14 @@ internal static class InstallRecordSync
         try { document = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(recordPath)); }
         catch (System.Text.Json.JsonException) { return false; }
         // The kind check comes first because GetValue<string> would throw on a number or an
-        // object.
-        if (document?["Product"]?.GetValueKind() != System.Text.Json.JsonValueKind.String || document["Product"]!.GetValue<string>() != "Belrevan") return false;
+        // object; a top level or entry that is not an object has no properties to read.
+        if ((document as System.Text.Json.Nodes.JsonObject)?["Product"]?.GetValueKind() != System.Text.Json.JsonValueKind.String || document["Product"]!.GetValue<string>() != "Belrevan") return false;
         if (document["Files"] is not System.Text.Json.Nodes.JsonArray files) return false;
 
         var changed = false;
         foreach (var entry in files)
         {
-            if (entry?["RelativePath"]?.GetValueKind() != System.Text.Json.JsonValueKind.String) continue;
+            if ((entry as System.Text.Json.Nodes.JsonObject)?["RelativePath"]?.GetValueKind() != System.Text.Json.JsonValueKind.String) continue;
             var relative = entry["RelativePath"]!.GetValue<string>();
             // Only the names in UpdaterManagedFiles, compared ignoring case, are rehashed; other
             // listed files keep their recorded hash.

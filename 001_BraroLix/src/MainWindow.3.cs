@@ -188,7 +188,8 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Succeeds only when the root has an integer "activeStreams" of zero or more; for example
-    /// {"activeStreams":3} gives 3, while -1, 2.5 or malformed JSON return false with count 0.
+    /// {"activeStreams":3} gives 3, while -1, 2.5, a string, a root that is not an object or
+    /// malformed JSON return false with count 0.
     /// </summary>
     private static bool TryExtractActiveStreams(string json, out int count)
     {
@@ -206,7 +207,7 @@ public partial class MainWindow : Window
             count = parsed;
             return true;
         }
-        catch (JsonException)
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException)
         {
             return false;
         }

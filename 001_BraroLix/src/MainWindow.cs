@@ -96,9 +96,9 @@ public partial class MainWindow : Window
                 eventArgs.Cancel = true;
         };
         // Focus is posted at Background priority so it runs after the opened window has settled.
-        // It lands on the confirmation field.
+        // It lands on the first field, the display name.
         dialog.Opened += (_, _) => _ = Dispatcher.UIThread.InvokeAsync(
-            () => confirmation.Focus(),
+            () => displayName.Focus(),
             DispatcherPriority.Background);
         submit.Click += async (_, _) =>
         {

@@ -164,9 +164,10 @@ public partial class MainWindow
                     sb.AppendLine($"{ttl,2}  {addr,-39} {reply.Status}");
                 }
 
-                // The callback reads the builder when it runs on the UI thread, so it shows the
-                // trace as it stands at that moment.
-                Dispatcher.UIThread.Post(() => view.Path.Text = sb.ToString());
+                // The trace is copied here, on the loop's thread, because the next hop is appended
+                // while the callback waits for the UI thread.
+                var trace = sb.ToString();
+                Dispatcher.UIThread.Post(() => view.Path.Text = trace);
             }
         }
         catch (Exception ex)

@@ -48,7 +48,9 @@ namespace BraroLix
         public static async Task<ProcessLoopbackCapture> StartAsync(int targetPid, bool includeProcessTree, CancellationToken ct, Action<string>? log = null)
         {
             var cap = new ProcessLoopbackCapture(log);
-            await cap.StartInternalAsync(targetPid, includeProcessTree, ct).ConfigureAwait(false);
+            // A start that fails part-way releases what it has already activated.
+            try { await cap.StartInternalAsync(targetPid, includeProcessTree, ct).ConfigureAwait(false); }
+            catch { cap.Dispose(); throw; }
             return cap;
         }
 
@@ -102,7 +104,8 @@ namespace BraroLix
                         ref iid,
                         propVarPtr,
                         handler,
-                        out _);
+                        out IntPtr operation);
+                    if (operation != IntPtr.Zero) Marshal.Release(operation);
                     _log?.Invoke($"[AppLoopback] ActivateAudioInterfaceAsync hr=0x{hr:X8} ({HrToString(hr)})");
                     if (hr < 0) Marshal.ThrowExceptionForHR(hr);
 
@@ -195,8 +198,8 @@ namespace BraroLix
                     if (!_running) break;
 
                     // One signal can cover several queued packets, so this loop drains until the
-                    // next packet size is zero.
-                    while (true)
+                    // next packet size is zero or Stop clears the flag.
+                    while (_running)
                     {
                         int hr = _captureClient!.GetNextPacketSize(out uint numFramesInPacket);
                         if (hr < 0) Marshal.ThrowExceptionForHR(hr);
@@ -236,6 +239,8 @@ namespace BraroLix
                 Error?.Invoke(ex.GetType().Name + ": " + ex.Message);
                 _log?.Invoke($"[AppLoopback] ERROR: {ex}");
             }
+            // Stop came first and left the release to this thread, so it releases now.
+            finally { if (Interlocked.Exchange(ref _releaseHandoff, 1) == 1) Stop(); }
         }
 
         public void Dispose()
@@ -247,15 +252,18 @@ namespace BraroLix
         /// <summary>
         /// Steps run in order: clear the flag, wake the thread, stop the stream, wait up to 1 s for
         /// the thread, then release the COM objects. Every field is nulled, so a repeated call does
-        /// nothing more.
+        /// nothing more. Called from a DataAvailable handler, or with one still running after that
+        /// second, the thread still uses the objects, so whichever of this call and the thread's
+        /// end comes second releases them.
         /// </summary>
         public void Stop()
         {
             _running = false;
             try { _frameEvent?.Set(); } catch { }
             try { _audioClient?.Stop(); } catch { }
-            if (_thread != null && _thread.IsAlive)
-                _thread.Join(1000);
+            if (_thread != null && _thread.IsAlive && (_thread == Thread.CurrentThread || !_thread.Join(1000))
+                && Interlocked.Exchange(ref _releaseHandoff, 1) == 0)
+                return;
 
             // FinalReleaseComObject drops every runtime reference to each object at once.
             if (_captureClient != null) Marshal.FinalReleaseComObject(_captureClient);
@@ -294,6 +302,10 @@ namespace BraroLix
         /// </summary>
         private volatile bool _running;
         private int _bytesPerFrame;
+        /// <summary>
+        /// Set to 1 by the first of Stop and the capture thread's end; the second one releases.
+        /// </summary>
+        private int _releaseHandoff;
 
         [DllImport("mmdevapi.dll", CharSet = CharSet.Unicode, PreserveSig = true)]
         private static extern int ActivateAudioInterfaceAsync(
@@ -338,7 +350,8 @@ namespace BraroLix
                     _log?.Invoke($"[AppLoopback] ActivateCompleted: opHr=0x{opHr:X8} ({HrToString(opHr)}), actHr=0x{actHr:X8} ({HrToString(actHr)}), activatedNull={activated==null}");
                     if (opHr < 0) { _tcs.TrySetException(Marshal.GetExceptionForHR(opHr)!); return 0; }
                     if (actHr < 0) { _tcs.TrySetException(Marshal.GetExceptionForHR(actHr)!); return 0; }
-                    _tcs.TrySetResult(activated);
+                    // After a cancelled wait nobody takes the client, so it is released here.
+                    if (!_tcs.TrySetResult(activated) && activated != null) Marshal.FinalReleaseComObject(activated);
                 }
                 catch (Exception ex) { _tcs.TrySetException(ex); }
                 // Every outcome goes through the task, so the callback always returns success to

@@ -46,6 +46,10 @@ public sealed class ProcessLoopbackCapture : IDisposable
     /// packet copy.
     /// </summary>
     private int _bytesPerFrame;
+    /// <summary>
+    /// Set to 1 by the first of Stop and the capture thread's end; the second one releases.
+    /// </summary>
+    private int _releaseHandoff;
 
     /// Raw interleaved little-endian PCM, delivered from the event thread.
     public event Action<byte[]>? DataAvailable;
@@ -73,7 +77,9 @@ public sealed class ProcessLoopbackCapture : IDisposable
         int targetPid, bool includeProcessTree, CancellationToken ct, Action<string>? log = null)
     {
         var cap = new ProcessLoopbackCapture(log);
-        await cap.StartInternalAsync(targetPid, includeProcessTree, ct).ConfigureAwait(false);
+        // A start that fails part-way releases what it has already activated.
+        try { await cap.StartInternalAsync(targetPid, includeProcessTree, ct).ConfigureAwait(false); }
+        catch { cap.Dispose(); throw; }
         return cap;
     }
 
@@ -123,7 +129,8 @@ public sealed class ProcessLoopbackCapture : IDisposable
                 _log?.Invoke($"[AppLoopback] ActivateAudioInterfaceAsync('{VirtualDeviceInterfacePath}', IID_IAudioClient, blobSize={actSize})…");
                 // This result only says whether the request was accepted; the outcome of the
                 // activation itself arrives through the handler.
-                int activateHr = ActivateAudioInterfaceAsync(VirtualDeviceInterfacePath, ref iidAudioClient, propPtr, handler, out _);
+                int activateHr = ActivateAudioInterfaceAsync(VirtualDeviceInterfacePath, ref iidAudioClient, propPtr, handler, out IntPtr operation);
+                if (operation != IntPtr.Zero) Marshal.Release(operation);
                 _log?.Invoke($"[AppLoopback] ActivateAudioInterfaceAsync hr=0x{activateHr:X8} ({HrToString(activateHr)})");
                 if (activateHr < 0) Marshal.ThrowExceptionForHR(activateHr);
 
@@ -204,8 +211,8 @@ public sealed class ProcessLoopbackCapture : IDisposable
                 if (!_running) break;
 
                 // One signal can cover several packets, so the loop keeps draining until
-                // GetNextPacketSize reports 0 frames.
-                while (true)
+                // GetNextPacketSize reports 0 frames or Stop clears the flag.
+                while (_running)
                 {
                     int hr0 = _captureClient!.GetNextPacketSize(out uint packet);
                     if (hr0 < 0) Marshal.ThrowExceptionForHR(hr0);
@@ -244,6 +251,8 @@ public sealed class ProcessLoopbackCapture : IDisposable
             Error?.Invoke(ex.GetType().Name + ": " + ex.Message);
             _log?.Invoke("[AppLoopback] ERROR: " + ex);
         }
+        // Stop came first and left the release to this thread, so it releases now.
+        finally { if (Interlocked.Exchange(ref _releaseHandoff, 1) == 1) Stop(); }
     }
 
     public void Dispose()
@@ -255,11 +264,14 @@ public sealed class ProcessLoopbackCapture : IDisposable
     public void Stop()
     {
         // Clearing the flag and setting the event wakes the thread so it can leave its wait. The
-        // COM objects are released after a join of up to one second.
+        // COM objects are released after a join of up to one second. Called from a DataAvailable
+        // handler, or with one still running after that second, the thread still uses them, so
+        // whichever of this call and the thread's end comes second releases them.
         _running = false;
         try { _frameEvent?.Set(); } catch { }
         try { _audioClient?.Stop(); } catch { }
-        if (_thread is { IsAlive: true }) _thread.Join(1000);
+        if (_thread is { IsAlive: true } thread && (thread == Thread.CurrentThread || !thread.Join(1000))
+            && Interlocked.Exchange(ref _releaseHandoff, 1) == 0) return;
         // FinalReleaseComObject drops every runtime reference to the object. The fields are then
         // nulled, so a second Stop or Dispose finds nothing to release.
         if (_captureClient != null) Marshal.FinalReleaseComObject(_captureClient);
@@ -312,7 +324,8 @@ public sealed class ProcessLoopbackCapture : IDisposable
                 _log?.Invoke($"[AppLoopback] ActivateCompleted: opHr=0x{hr:X8} ({HrToString(hr)}), actHr=0x{actHr:X8} ({HrToString(actHr)}), activatedNull={activated is null}");
                 if (hr < 0) { _tcs.TrySetException(Marshal.GetExceptionForHR(hr)!); return 0; }
                 if (actHr < 0) { _tcs.TrySetException(Marshal.GetExceptionForHR(actHr)!); return 0; }
-                _tcs.TrySetResult(activated);
+                // After a cancelled wait nobody takes the client, so it is released here.
+                if (!_tcs.TrySetResult(activated) && activated != null) Marshal.FinalReleaseComObject(activated);
             }
             catch (Exception ex) { _tcs.TrySetException(ex); }
             return 0;
@@ -467,7 +480,7 @@ public sealed class ProcessLoopbackCapture : IDisposable
 
     /// <summary>
     /// Returns as soon as the request is queued, and the result arrives through the handler; the
-    /// caller discards the operation pointer.
+    /// caller releases the operation pointer.
     /// </summary>
     [DllImport("mmdevapi.dll", CharSet = CharSet.Unicode)]
     private static extern int ActivateAudioInterfaceAsync(

@@ -16,6 +16,9 @@ using BraroLix;
 using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(HeadlessApp))]
+// One application for every test: with one each, a job that a window left open by an earlier test
+// posts as a test ends runs after that test's font manager is disposed, and every later test fails.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 public static class HeadlessApp
 {

@@ -110,7 +110,7 @@ namespace BraroLix
                     if (hr < 0) Marshal.ThrowExceptionForHR(hr);
 
                     // Cancellation only ends the wait; because the handler uses Try* calls, a
-                    // callback that arrives after cancellation changes nothing.
+                    // callback that arrives after cancellation settles nothing and releases its client.
                     using (ct.Register(() => tcs.TrySetCanceled(ct)))
                     {
                         // The await sits inside both try blocks, so the parameter memory is freed

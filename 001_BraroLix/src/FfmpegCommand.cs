@@ -8,10 +8,7 @@
  * ResolveOutputSize parses an optional limit such as "1280x720" and scales the source down to fit
  * it, keeping both sides even.
  */
-using System;
-using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using System.Text.RegularExpressions;
 
 namespace BraroLix;

@@ -8,27 +8,9 @@
  * restart. A process is identified by PID, executable name and UTC start ticks, where 0 ticks
  * means unknown.
  */
-using System;
-using System.Buffers;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.Diagnostics;
-using System.Diagnostics.CodeAnalysis;
-using System.Linq;
-using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Text.Json;
-using WinRT;
-using Avalonia.Controls;
-using Avalonia.Threading;
-using Vortice.Direct3D11;
-using Vortice.DXGI;
 using NAudio.CoreAudioApi;
-using NAudio.CoreAudioApi.Interfaces;
-using NAudio.Wasapi;
-using NAudio.Wasapi.CoreAudioApi;
 
 
 namespace BraroLix;

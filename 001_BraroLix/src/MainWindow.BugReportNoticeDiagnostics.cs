@@ -9,37 +9,14 @@
  * the background metrics loop both use that source.
  */
 using Avalonia;
-using Avalonia.Animation;
-using Avalonia.Controls.Shapes;
 using Avalonia.Controls;
-using Avalonia.Styling;
 using Avalonia.Layout;
-using Avalonia.Media.Imaging;
 using Avalonia.Media;
-using Avalonia.Interactivity;
 using Avalonia.Threading;
-using NAudio.Wave;
-using System;
-using System.Net.Http;
 using System.Net.Http.Json;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Runtime.InteropServices;
-using System.Diagnostics;
-using System.Diagnostics.CodeAnalysis;
-using System.IO;
-using System.IO.Compression;
-using System.IO.Pipes;
 using System.Text.Json;
-using System.Threading;
-using System.Threading.Tasks;
-using System.Linq;
 using System.Net;
-using System.Net.WebSockets;
 using System.ComponentModel.DataAnnotations;
-using Windows.Security.Cryptography;
-using Windows.Security.Cryptography.Core;
-using Windows.Storage.Streams;
 
 namespace BraroLix;
 

@@ -9,34 +9,11 @@
  * while one still runs. Work that touches controls from background threads is posted to
  * Dispatcher.UIThread.
  */
-using System;
-using System.Collections.Generic;
 using System.Diagnostics;
-using System.Net.Http;
-using System.Net.Sockets;
-using System.IO.Pipes;
-using System.Net.WebSockets;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Channels;
-using System.Threading.Tasks;
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
-using Avalonia.Layout;
 using Avalonia.Interactivity;
-using Avalonia.Media;
-using Avalonia.Platform;
-using Avalonia.Themes.Fluent;
 using Avalonia.Threading;
 using NAudio.Wave;
-using Vortice.Direct3D11;
-using Vortice.DXGI;
-using Windows.Graphics;
-using Windows.Graphics.Capture;
-using WinRT;
 
 namespace BraroLix;
 

@@ -6,29 +6,13 @@
  * RequestSoftRestart. The static helpers turn an account profile into status text, read API error
  * bodies, and keep the account session as a DPAPI-encrypted JSON file scoped to the current user.
  */
-using System;
-using System.Buffers;
-using System.Collections.Concurrent;
 using System.Diagnostics;
-using System.Diagnostics.CodeAnalysis;
-using System.IO;
-using System.Net.Http;
 using System.Net.Http.Json;
-using System.Net.Sockets;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using System.Threading.Tasks;
-using WinRT;
 using Avalonia.Controls;
 using Avalonia.Threading;
-using Vortice.Direct3D11;
-using Vortice.DXGI;
-using NAudio.CoreAudioApi;
-using NAudio.CoreAudioApi.Interfaces;
-using NAudio.Wasapi;
-using NAudio.Wasapi.CoreAudioApi;
 
 
 namespace BraroLix;

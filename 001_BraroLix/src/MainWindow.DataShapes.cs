@@ -4,27 +4,7 @@
  * records for a chosen application, a snapshot of form settings and a socket state. Apart from
  * property defaults, these types carry only a ToString override and one static factory.
  */
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.IO.Pipes;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Net.WebSockets;
-using System.Security.Cryptography;
-using System.Text;
-using System.Text.Json;
-using System.Threading.Channels;
-using System.Windows.Input;
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
-using Avalonia.Input;
-using Avalonia.Interactivity;
-using Avalonia.Layout;
-using Avalonia.Media;
-using NAudio.CoreAudioApi;
-using NAudio.Wave;
 
 namespace BraroLix;
 

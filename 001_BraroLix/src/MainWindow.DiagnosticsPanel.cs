@@ -16,7 +16,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using System.Diagnostics;
 using System.Globalization;
-using System.Linq;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 

@@ -8,15 +8,10 @@
  * Work after ConfigureAwait(false) may run off the UI thread, so every control update is posted to
  * Dispatcher.UIThread.
  */
-using System;
-using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
-using System.IO;
 using System.Net.NetworkInformation;
 using System.Text;
-using System.Threading;
-using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;

@@ -5,39 +5,8 @@
  * is stopped and settings are saved. A flag is then set and Close is called again, and the second
  * pass goes through to the base handler.
  */
-using System;
-using System.Buffers;
-using System.Buffers.Binary;
-using System.Collections.Concurrent;
-using System.Diagnostics;
-using System.Diagnostics.CodeAnalysis;
-using System.IO.Pipes;
-using System.Net.Http;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Net.WebSockets;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
-using System.Text;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Threading.Channels;
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
-using Avalonia.Input;
-using Avalonia.Interactivity;
-using Avalonia.Layout;
 using Avalonia.Media;
-using NAudio.CoreAudioApi;
-using NAudio.CoreAudioApi.Interfaces;
-using Vortice.Direct3D;
-using Vortice.Direct3D11;
-using Vortice.DXGI;
-using static BraroLix.WinCapture;
-using Windows.Storage.Streams;
-
-using Debug = System.Diagnostics.Debug;
 
 namespace BraroLix;
 

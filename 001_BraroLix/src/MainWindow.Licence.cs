@@ -4,7 +4,6 @@
  * wrapped for the sign-in dialog, which wants (ok, message) and "MFA_REQUIRED" for the code step.
  * The relay asks whether a stream needs an account, and the account hands out publish tokens.
  */
-using System.Net;
 using System.Net.Http.Json;
 using Avalonia.Controls;
 

@@ -1,24 +1,7 @@
 /*
  * Declares the lists and timer shared by device, monitor and app selection.
  */
-using System;
-using System.Buffers;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
-using System.Net.Http.Json;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Text.Json;
-using WinRT;
-using Avalonia.Controls;
 using Avalonia.Threading;
-using Vortice.Direct3D11;
-using Vortice.DXGI;
-using NAudio.CoreAudioApi;
-using NAudio.CoreAudioApi.Interfaces;
-using NAudio.Wasapi;
-using NAudio.Wasapi.CoreAudioApi;
 
 
 namespace BraroLix;

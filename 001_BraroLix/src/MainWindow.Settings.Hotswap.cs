@@ -11,12 +11,6 @@
 using Avalonia.Controls;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
-using System;
-using System.IO;
-using System.Linq;
-using System.Threading;
-using System.Threading.Channels;
-using System.Threading.Tasks;
 using Avalonia.Threading;
 
 namespace BraroLix

@@ -2,25 +2,6 @@
  * Declares the saved UI settings, the relay and theme defaults, the publish-token cache and the
  * audio routing handle.
  */
-using System.Buffers;
-using System.Collections.Concurrent;
-using System.Diagnostics.CodeAnalysis;
-using System.IO;
-using System.Net.Http.Json;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Threading;
-using WinRT;
-using Avalonia.Controls;
-using Avalonia.Threading;
-using Vortice.Direct3D11;
-using Vortice.DXGI;
-using NAudio.CoreAudioApi;
-using NAudio.CoreAudioApi.Interfaces;
-using NAudio.Wasapi;
-using NAudio.Wasapi.CoreAudioApi;
-
 
 namespace BraroLix;
 

@@ -6,40 +6,12 @@
  * through the licence limit. App-loopback messages may arrive from other threads, so they are
  * posted to the UI thread before being logged.
  */
-using System;
-using System.Buffers.Binary;
-using System.Diagnostics.CodeAnalysis;
-using System.IO.Compression;
-using System.IO.Pipes;
-using System.Linq;
 using System.Net;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Net.Sockets;
-using System.Net.NetworkInformation;
-using System.Net.Security;
-using System.Net.WebSockets;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Threading.Channels;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.Documents;
-using Avalonia.Controls.Shapes;
-using Avalonia.Interactivity;
 using Avalonia.Layout;
-using Avalonia.Markup.Xaml;
-using Avalonia.LogicalTree;
 using Avalonia.Media;
-using Avalonia.Media.Imaging;
-using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using NAudio.CoreAudioApi;
-using NAudio.Wave;
-using NAudio.Wave.SampleProviders;
-using Windows.Graphics;
-using Windows.Graphics.Capture;
 
 namespace BraroLix;
 

@@ -10,22 +10,11 @@
  * audio routes, FFmpeg and capture, then resets the shared counters and re-enables the controls.
  * When the window first opens, a separate update checker process is launched.
  */
-using System;
-using System.Buffers;
-using static BraroLix.WinCapture;
-using System.Threading;
 using System.Diagnostics;
-using System.Drawing;
-using System.IO;
-using System.Threading.Tasks;
-using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Threading;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
-using System.Net.Http;
-using System.Runtime.InteropServices;
-using System.Text;
 using System.Text.Json;
 
 

@@ -9,19 +9,14 @@
  * failure is sorted into a startup or connection message, and the partly built stream is torn down
  * through StopStreamingCoreAsync.
  */
-using System;
 using System.Diagnostics;
 using System.Globalization;
-using System.IO;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
-using System.Threading;
 using System.Threading.Channels;
-using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Threading;
 using NAudio.CoreAudioApi;
-using NAudio.Wave;
 
 namespace BraroLix;
 

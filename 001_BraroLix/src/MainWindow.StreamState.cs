@@ -8,7 +8,6 @@ using System.Globalization;
 using System.Text.RegularExpressions;
 using Avalonia.Threading;
 using NAudio.CoreAudioApi;
-using NAudio.Wave;
 
 namespace BraroLix;
 

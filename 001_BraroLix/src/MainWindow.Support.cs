@@ -8,20 +8,9 @@
  * finally blocks. The stream state methods share SetStatusVisual, so the header text, its colour
  * and the status dot change together.
  */
-using System;
-using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
-using System.Linq;
-using System.Net.Http;
-using System.Net.NetworkInformation;
 using System.Text.Json;
-using System.Threading.Tasks;
-using System.Threading;
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Input;
-using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;

@@ -7,28 +7,9 @@
  * routing, and stops audio, capture and FFmpeg in order. It then posts the final button and status
  * state to the UI thread.
  */
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Input;
-using Avalonia.Layout;
 using Avalonia.Media;
-using Avalonia.Styling;
 using Avalonia.Threading;
-using Vortice.Direct3D11;
-using Vortice.DXGI;
-using System;
-using System.Collections.Concurrent;
-using System.IO;
-using System.Runtime.InteropServices;
-using System.Text.Json;
-using System.Threading;
-using System.Threading.Channels;
-using System.Threading.Tasks;
-using Windows.Graphics;
-using Windows.Graphics.Capture;
-using Windows.Graphics.DirectX;
-using Windows.Graphics.DirectX.Direct3D11;
-using Path = System.IO.Path;
 
 namespace BraroLix;
 

@@ -11,21 +11,8 @@
  */
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Avalonia.Threading;
-using NAudio.Wave;
-using System;
-using System.Formats.Asn1;
-using System.Linq;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Net.Sockets;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Threading.Tasks;
 
 namespace BraroLix
 {

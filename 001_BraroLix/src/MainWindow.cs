@@ -12,23 +12,14 @@
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
-using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Primitives;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Avalonia.Media.Imaging;
-using Avalonia.Styling;
 using Avalonia.Threading;
-using NAudio.CoreAudioApi;
-using System.Buffers.Binary;
 using System.Data;
 using System.Net;
 using System.Net.Http.Json;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text.Json;
-using System.Threading.Channels;
-using Windows.Graphics.Capture;
 
 namespace BraroLix;
 

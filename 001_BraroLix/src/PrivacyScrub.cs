@@ -6,7 +6,6 @@
  * short keyed-hash label, so the same key gives the same label on every line without the key
  * itself appearing.
  */
-using System;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;

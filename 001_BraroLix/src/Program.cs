@@ -2,7 +2,6 @@
  * Starts the Avalonia desktop app with the classic lifetime, platform detection, the Inter font,
  * trace logging and ReactiveUI.
  */
-using System;
 using Avalonia;
 using Avalonia.ReactiveUI;
 

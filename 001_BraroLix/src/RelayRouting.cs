@@ -3,10 +3,6 @@
  * latency, and chooses one relay from a snapshot. The choice falls through from the preferred id
  * to the current id to the lowest ready latency, and yields null when no relay is ready.
  */
-using System;
-using System.Collections.Generic;
-using System.Linq;
-
 namespace BraroLix;
 
 internal sealed record RelayRegion(

@@ -137,12 +137,12 @@ public partial class MainWindow : Window
             _ => $"Lite account • {verified}"
         };
     }
-/// <summary>
-/// Maps the plan names Monthly and Lifetime to Standard and Pro, then tries the enum names
-/// case-insensitively. Anything unrecognised gives Lite, e.g. "pro" becomes Pro and "Yearly"
-/// becomes Lite.
-/// </summary>
-private static ClientMochiTier ParseTier(string tier)
+    /// <summary>
+    /// Maps the plan names Monthly and Lifetime to Standard and Pro, then tries the enum names
+    /// case-insensitively. Anything unrecognised gives Lite, e.g. "pro" becomes Pro and "Yearly"
+    /// becomes Lite.
+    /// </summary>
+    private static ClientMochiTier ParseTier(string tier)
     {
         if (string.Equals(tier, "Monthly", StringComparison.OrdinalIgnoreCase)) return ClientMochiTier.Standard;
         if (string.Equals(tier, "Lifetime", StringComparison.OrdinalIgnoreCase)) return ClientMochiTier.Pro;

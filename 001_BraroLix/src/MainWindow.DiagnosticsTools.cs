@@ -567,7 +567,7 @@ public partial class MainWindow
         };
         // The collection initializer cannot set the attached Grid.Row, so the button border is
         // moved to row 1 here. Without this, both children would share row 0 and overlap.
-        Grid.SetRow((Control)((Grid)dialog.Content).Children[1], 1);
+        Grid.SetRow(((Grid)dialog.Content).Children[1], 1);
 
         // Completes only when the modal dialog closes, e.g. through the close button's Click
         // handler.

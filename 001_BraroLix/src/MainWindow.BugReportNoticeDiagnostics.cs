@@ -340,7 +340,7 @@ public partial class MainWindow : Window
     /// Resolves next to the application binaries, not in a per-user folder.
     /// </summary>
     private static string DiagnosticsLogPath =>
-        System.IO.Path.Combine(AppContext.BaseDirectory, "belrevan-diagnostics.log");
+        Path.Combine(AppContext.BaseDirectory, "belrevan-diagnostics.log");
 
     private void InitializeDiagnostics()
     {

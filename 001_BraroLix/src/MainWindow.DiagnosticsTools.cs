@@ -82,7 +82,7 @@ public partial class MainWindow
     /// always re-enables the trace button once the loop has started, whether it ends by reaching
     /// the target, the hop limit, cancellation or an error.
     /// </summary>
-    private async System.Threading.Tasks.Task RunTraceRouteAsync(
+    private async Task RunTraceRouteAsync(
         DiagnosticsView view,
         System.Threading.CancellationToken ct)
     {

@@ -36,7 +36,7 @@ public partial class MainWindow : Window
     };
 
     private static readonly HttpClient MochiAccountHttp = CreateMochiAccountHttpClient();
-    private static readonly HttpClient _serverStatsHttp = new();
+    private static readonly HttpClient ServerStatsHttp = new();
 
     /// <summary>
     /// The default HttpClient timeout is 100 seconds; a bug report that takes longer than 18
@@ -213,5 +213,5 @@ public partial class MainWindow : Window
 
     private void OnAppLoopbackLog(string msg) => QueueAppLoopbackLog(msg);
 
-    private (string UserId, string Username) GetAccountIdentity() => GetTelemetryAccountIdentity();
+    private (string AccountId, string Tier) GetAccountIdentity() => GetTelemetryAccountIdentity();
 }

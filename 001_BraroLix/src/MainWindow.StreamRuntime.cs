@@ -968,7 +968,7 @@ public partial class MainWindow : Window
             try
             {
                 using var request = new HttpRequestMessage(HttpMethod.Post, requestUrl);
-                using var response = await _serverStatsHttp.SendAsync(request, ct).ConfigureAwait(false);
+                using var response = await ServerStatsHttp.SendAsync(request, ct).ConfigureAwait(false);
 
                 if (response.StatusCode == (System.Net.HttpStatusCode)425 ||
                     response.StatusCode == System.Net.HttpStatusCode.Conflict)

@@ -150,7 +150,7 @@ public partial class MainWindow : Window
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
             timeout.CancelAfter(TimeSpan.FromSeconds(5));
 
-            var json = await _serverStatsHttp.GetStringAsync(relay.StatsUrl, timeout.Token).ConfigureAwait(false);
+            var json = await ServerStatsHttp.GetStringAsync(relay.StatsUrl, timeout.Token).ConfigureAwait(false);
             if (TryExtractActiveStreams(json, out var count))
             {
                 countText = $"Mochis live: {count}";

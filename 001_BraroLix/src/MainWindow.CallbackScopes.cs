@@ -47,7 +47,7 @@ public partial class MainWindow : Window
         /// reaches it, while the capture may reuse e.Buffer; only BytesRecorded bytes are
         /// taken, so a 3528-byte callback yields a 3528-byte array.
         /// </summary>
-        internal void OnAudioData(object? a, WaveInEventArgs e)
+        internal void OnAudioData(object? sender, WaveInEventArgs e)
         {
             // Reading the channel into a local keeps the null check and the write on one
             // instance even if the field is cleared concurrently; empty callbacks return
@@ -72,7 +72,7 @@ public partial class MainWindow : Window
             owner.NoteAudioLevel(bytes, audioFmt);
         }
 
-        internal void OnFfmpegError(object? a, DataReceivedEventArgs e)
+        internal void OnFfmpegError(object? sender, DataReceivedEventArgs e)
         {
             // Lines from a process that is no longer the window's current encoder, or that
             // arrive after cancellation, are dropped so they reach neither the log nor
@@ -90,7 +90,7 @@ public partial class MainWindow : Window
                 Interlocked.Exchange(ref owner._automaticRestartAttempt, 0);
         }
 
-        internal void OnFfmpegExited(object? a, EventArgs b)
+        internal void OnFfmpegExited(object? sender, EventArgs e)
         {
             publishProgress.EncoderExited();
             // CompareExchange with 0 and 0 is an atomic read; both flags are read on the
@@ -138,7 +138,7 @@ public partial class MainWindow : Window
         public WasapiLoopbackCapture capture = null!;
         public PublishScope session = null!;
 
-        internal void OnRecordingStopped(object? a, StoppedEventArgs e)
+        internal void OnRecordingStopped(object? sender, StoppedEventArgs e)
         {
             // Stops caused by cancellation or by an audio reconfiguration in progress are
             // expected and ignored.
@@ -196,12 +196,12 @@ public partial class MainWindow : Window
         public MainWindow owner = null!;
         public StreamTelemetryInfo clientInfo = default!;
 
-        internal void OnHlsMessage(object? a, string msg)
+        internal void OnHlsMessage(object? sender, string msg)
         {
             Dispatcher.UIThread.Post(() => owner.SetHlsTelemetryVisual("HLS: " + msg, "#9FB3FF"));
         }
 
-        internal void OnChunkReady(object? a, HlsChunkReadyEventArgs info)
+        internal void OnChunkReady(object? sender, HlsChunkReadyEventArgs info)
         {
             Dispatcher.UIThread.Post(() =>
             {
@@ -261,7 +261,7 @@ public partial class MainWindow : Window
             signInButton.Content = awaitingMfa ? "Verify and sign in" : "Sign in";
         }
 
-        internal void ToggleRecovery(object? a, RoutedEventArgs e)
+        internal void ToggleRecovery(object? sender, RoutedEventArgs e)
         {
             recoveryMode = !recoveryMode;
             // The code box is cleared because authenticator and recovery codes differ in
@@ -275,7 +275,7 @@ public partial class MainWindow : Window
         /// and both buttons stay disabled for the whole request so it can be neither
         /// resubmitted nor cancelled midway.
         /// </summary>
-        internal async void SignIn(object? a, RoutedEventArgs e)
+        internal async void SignIn(object? sender, RoutedEventArgs e)
         {
             errorText.Text = string.Empty;
             signInButton.IsEnabled = cancelButton.IsEnabled = false;
@@ -319,7 +319,7 @@ public partial class MainWindow : Window
             }
         }
 
-        internal void Cancel(object? a, RoutedEventArgs e) => dialog.Close();
+        internal void Cancel(object? sender, RoutedEventArgs e) => dialog.Close();
     }
 
     sealed class RegisterDialogState
@@ -337,16 +337,16 @@ public partial class MainWindow : Window
         public MainWindow owner = null!;
         public StackPanel actions = null!;
 
-        internal void CloseCancelled(object? a, RoutedEventArgs e) => dialog.Close(false);
+        internal void CloseCancelled(object? sender, RoutedEventArgs e) => dialog.Close(false);
 
         /// <summary>
         /// Closing is refused while a submission is in flight.
         /// </summary>
-        internal void OnClosing(object? a, WindowClosingEventArgs args) => args.Cancel = submitting;
+        internal void OnClosing(object? sender, WindowClosingEventArgs args) => args.Cancel = submitting;
 
-        internal void OnOpened(object? a, EventArgs e) => email.Focus();
+        internal void OnOpened(object? sender, EventArgs e) => email.Focus();
 
-        internal void CloseConfirmed(object? a, RoutedEventArgs e) => dialog.Close(true);
+        internal void CloseConfirmed(object? sender, RoutedEventArgs e) => dialog.Close(true);
     }
 
 async Task StartStreamingAsync(bool restarting)

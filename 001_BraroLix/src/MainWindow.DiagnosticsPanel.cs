@@ -653,15 +653,15 @@ public partial class MainWindow
     private static void SetMetric(MetricView metric, string value, string detail, string color)
     {
         metric.Value.Text = value;
-        metric.Value.Foreground = new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.Parse(color));
+        metric.Value.Foreground = new SolidColorBrush(Color.Parse(color));
         metric.Detail.Text = detail;
-        metric.Detail.Foreground = new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.Parse(color == DiagHealthy ? "#82CDB1" : color));
+        metric.Detail.Foreground = new SolidColorBrush(Color.Parse(color == DiagHealthy ? "#82CDB1" : color));
     }
 
     private static void SetDiagValue(TextBlock text, string value, string color)
     {
         text.Text = value;
-        text.Foreground = new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.Parse(color));
+        text.Foreground = new SolidColorBrush(Color.Parse(color));
     }
 
     /// <summary>

@@ -84,7 +84,7 @@ public partial class MainWindow
     /// </summary>
     private async Task RunTraceRouteAsync(
         DiagnosticsView view,
-        System.Threading.CancellationToken ct)
+        CancellationToken ct)
     {
         // Returning here leaves the button and path text untouched, because no UI state has been
         // changed yet.
@@ -505,7 +505,7 @@ public partial class MainWindow
 
         var content = new StackPanel { Spacing = 16 };
         content.Children.Add(new TextBlock { Text = "Belrevan licence terms ✦", Foreground = Brush(DiagText), FontSize = 24, FontWeight = FontWeight.Bold });
-        content.Children.Add(new TextBlock { Text = "Belrevan usage and cloud terms, followed by third-party notices and the FFmpeg GPL licence.", Foreground = Brush("#C7BDD6"), FontSize = 13, TextWrapping = Avalonia.Media.TextWrapping.Wrap });
+        content.Children.Add(new TextBlock { Text = "Belrevan usage and cloud terms, followed by third-party notices and the FFmpeg GPL licence.", Foreground = Brush("#C7BDD6"), FontSize = 13, TextWrapping = TextWrapping.Wrap });
 
         content.Children.Add(LicenceSection("Belrevan Lite",
             "Lite is licensed for personal, non-commercial use. This includes personal VRChat use, sharing your own desktop or media, and other non-paid personal activities."));
@@ -529,7 +529,7 @@ public partial class MainWindow
             Text = "These terms are available at any time from Settings. Belrevan does not force a licence popup on startup. Last updated for Belrevan 1.1.9.",
             Foreground = Brush("#9F93B5"),
             FontSize = 11,
-            TextWrapping = Avalonia.Media.TextWrapping.Wrap
+            TextWrapping = TextWrapping.Wrap
         });
 
         var close = new Button
@@ -538,7 +538,7 @@ public partial class MainWindow
             HorizontalAlignment = HorizontalAlignment.Right,
             MinWidth = 110,
             Padding = new Thickness(16, 9),
-            CornerRadius = new Avalonia.CornerRadius(10),
+            CornerRadius = new CornerRadius(10),
             Background = Brush(_activeTheme.Accent),
             Foreground = Brush(_activeTheme.AccentText),
             FontWeight = FontWeight.Bold,
@@ -594,12 +594,12 @@ public partial class MainWindow
             Background = Brush(_activeTheme.PanelBackground),
             BorderBrush = Brush(_activeTheme.AccentBorder),
             BorderThickness = new Thickness(1),
-            CornerRadius = new Avalonia.CornerRadius(14),
+            CornerRadius = new CornerRadius(14),
             Padding = new Thickness(14)
         };
         var stack = new StackPanel { Spacing = 6 };
         stack.Children.Add(new TextBlock { Text = title, Foreground = Brush(DiagText), FontWeight = FontWeight.SemiBold });
-        stack.Children.Add(new TextBlock { Text = text, Foreground = Brush("#BDB2CC"), FontSize = 12, TextWrapping = Avalonia.Media.TextWrapping.Wrap });
+        stack.Children.Add(new TextBlock { Text = text, Foreground = Brush("#BDB2CC"), FontSize = 12, TextWrapping = TextWrapping.Wrap });
         panel.Child = stack;
         return panel;
     }

@@ -584,7 +584,7 @@ namespace BraroLix
                 // of restarting the encoder.
                 _audioHotSwapFailed = true;
                 Log("[Seamless] Audio output device unavailable; keeping existing audio capture.");
-                Avalonia.Threading.Dispatcher.UIThread.Post(() => ShowStatusNotice("Live, no audio", "#E9A94D",
+                Dispatcher.UIThread.Post(() => ShowStatusNotice("Live, no audio", "#E9A94D",
                     "The audio device is unavailable; the stream stays live with the previous audio. Pick another device."));
                 return true;
             }
@@ -604,7 +604,7 @@ namespace BraroLix
                     // visible feedback, but leave video untouched.
                     _audioHotSwapFailed = true;
                     Log("[Seamless] The selected application is no longer running; keeping existing audio.");
-                    Avalonia.Threading.Dispatcher.UIThread.Post(() => ShowStatusNotice(
+                    Dispatcher.UIThread.Post(() => ShowStatusNotice(
                         "Live, app missing", "#E9A94D", "The selected app isn't running any more; the stream stays live with the previous audio. Pick another app."));
                     return true;
                 }
@@ -630,7 +630,7 @@ namespace BraroLix
                 Interlocked.Exchange(ref _audioResetRequested, 1);
                 // Resets the last-audio time to the moment of the switch.
                 _lastAudioMs = Environment.TickCount64;
-                Avalonia.Threading.Dispatcher.UIThread.Post(() => SetAudioMeterVisual(0.0));
+                Dispatcher.UIThread.Post(() => SetAudioMeterVisual(0.0));
 
                 // Restore the previous selection's app routing before the
                 // replacement capture is opened, so a capture failure or
@@ -706,7 +706,7 @@ namespace BraroLix
                 _activeStreamUi = next;
                 _audioHotSwapFailed = false;
                 Log($"[Seamless] Audio source updated: {next.Mode}. FFmpeg PID={encoder.Id} unchanged.");
-                Avalonia.Threading.Dispatcher.UIThread.Post(() => SetReadyState(true));
+                Dispatcher.UIThread.Post(() => SetReadyState(true));
                 return true;
             }
             catch (OperationCanceledException)
@@ -728,7 +728,7 @@ namespace BraroLix
                 // The failed selection is recorded as active, so comparing it with the same
                 // selection later reports no audio change.
                 _activeStreamUi = next;
-                Avalonia.Threading.Dispatcher.UIThread.Post(() => ShowStatusNotice("Live, no audio", "#E9A94D",
+                Dispatcher.UIThread.Post(() => ShowStatusNotice("Live, no audio", "#E9A94D",
                     "Audio is unavailable; the stream stays live without it. " + ex.Message));
                 return true;
             }

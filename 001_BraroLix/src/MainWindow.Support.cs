@@ -348,7 +348,7 @@ public partial class MainWindow : Window
             using var ms = new MemoryStream();
             scaled.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
             ms.Position = 0;
-            return new Avalonia.Media.Imaging.Bitmap(ms);
+            return new Bitmap(ms);
         }
         catch
         {

@@ -10,8 +10,8 @@ namespace BraroLix;
 public partial class MainWindow
 {
     /// <summary>
-    /// Runs on UI thread. Reads everything the checkpoint builder needs so the
-    /// worker task never touches Avalonia controls.
+    /// Runs Snap on the UI thread. Reads everything a stream start or restart needs, so their
+    /// work off the UI thread never touches Avalonia controls.
     /// </summary>
     private async Task<UiSnapshot> CaptureUiSnapshotAsync()
     {

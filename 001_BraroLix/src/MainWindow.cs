@@ -474,7 +474,7 @@ public partial class MainWindow : Window
                 session.LastLinkedUtc = default;
                 // Only a 409 Conflict with the error install_already_linked gets its own message.
                 // Every other rejection reads as pending.
-                _belrevanPairingWarning = response.StatusCode == System.Net.HttpStatusCode.Conflict
+                _belrevanPairingWarning = response.StatusCode == HttpStatusCode.Conflict
                     && link?.Error == "install_already_linked"
                     ? "this install belongs to another account"
                     : "install pairing pending";
@@ -514,7 +514,7 @@ public partial class MainWindow : Window
     private async Task<MochiWebMeResponse?> GetCurrentMochiAccountAsync()
     {
         using var response = await MochiAccountHttp.GetAsync("api/me");
-        if (response.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden)
+        if (response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
             return null;
         response.EnsureSuccessStatusCode();
         return await response.Content.ReadFromJsonAsync<MochiWebMeResponse>(MochiAccountJson);

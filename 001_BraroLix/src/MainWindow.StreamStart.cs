@@ -404,7 +404,7 @@ public partial class MainWindow : Window
                     // Always log diagnostic messages regardless of log level.
                     if (IsDiagnostic(data)) Log($"[FFmpeg] {data}");
                     // Normal progress lines: log at Normal+ only.
-                    else if (logLevel >= 1) Log($"[FFmpeg] {data}");
+                    else if (_ffmpegLogLevel >= 1) Log($"[FFmpeg] {data}");
                 };
                 ffmpeg.Exited += (_, _) =>
                 {

@@ -16,7 +16,7 @@ public partial class MainWindow
     private enum StreamState { Idle, Starting, Live }
 
     /// <summary>0 logs only FFmpeg's diagnostics; 1 and above also logs its progress lines.</summary>
-    private int logLevel;
+    private int _ffmpegLogLevel;
 
     private bool UiClosing => _closeInProgress || _closeCompleted;
 

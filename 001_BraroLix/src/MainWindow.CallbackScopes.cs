@@ -349,51 +349,51 @@ public partial class MainWindow : Window
         internal void CloseConfirmed(object? sender, RoutedEventArgs e) => dialog.Close(true);
     }
 
-async Task StartStreamingAsync(bool restarting)
-{
-    // The stop generation is captured before waiting on the gate; a stop that happens
-    // during the wait changes it, and the start is abandoned once the gate is held.
-    long stopGeneration = Interlocked.Read(ref _stopGeneration);
-    // Only a manual start clears the manual-stop flag and, below, resets the restart
-    // counter and cancels a pending automatic restart; a restart keeps them.
-    if (!restarting) Interlocked.Exchange(ref _manualStopRequested, 0);
-    if (!restarting)
+    async Task StartStreamingAsync(bool restarting)
     {
-        await Dispatcher.UIThread.InvokeAsync(SetStartingState);
-        Interlocked.Exchange(ref _automaticRestartAttempt, 0);
-        try { _automaticRestartCts?.Cancel(); } catch { }
-        _automaticRestartCts = null;
-    }
-    // After ConfigureAwait(false) the rest can run off the UI thread, which is why UI
-    // changes below are posted to the dispatcher.
-    await _streamGate.WaitAsync().ConfigureAwait(false);
-    try
-    {
-        if (stopGeneration != Interlocked.Read(ref _stopGeneration)) return;
-        _startRequestCts = new CancellationTokenSource();
-        if (_ffmpeg != null)
+        // The stop generation is captured before waiting on the gate; a stop that happens
+        // during the wait changes it, and the start is abandoned once the gate is held.
+        long stopGeneration = Interlocked.Read(ref _stopGeneration);
+        // Only a manual start clears the manual-stop flag and, below, resets the restart
+        // counter and cancels a pending automatic restart; a restart keeps them.
+        if (!restarting) Interlocked.Exchange(ref _manualStopRequested, 0);
+        if (!restarting)
         {
-            bool exited;
-            // HasExited throws for a process that was never started or has been disposed;
-            // that case is treated as exited so a new start can go ahead.
-            try { exited = _ffmpeg.HasExited; } catch { exited = true; }
-            if (!exited)
-            {
-                Log("Already streaming.");
-                Dispatcher.UIThread.Post(() => SetReadyState(true));
-                return;
-            }
+            await Dispatcher.UIThread.InvokeAsync(SetStartingState);
+            Interlocked.Exchange(ref _automaticRestartAttempt, 0);
+            try { _automaticRestartCts?.Cancel(); } catch { }
+            _automaticRestartCts = null;
         }
-        await StartStreamingCoreAsync(restarting).ConfigureAwait(false);
-        ShowStartupResult();
+        // After ConfigureAwait(false) the rest can run off the UI thread, which is why UI
+        // changes below are posted to the dispatcher.
+        await _streamGate.WaitAsync().ConfigureAwait(false);
+        try
+        {
+            if (stopGeneration != Interlocked.Read(ref _stopGeneration)) return;
+            _startRequestCts = new CancellationTokenSource();
+            if (_ffmpeg != null)
+            {
+                bool exited;
+                // HasExited throws for a process that was never started or has been disposed;
+                // that case is treated as exited so a new start can go ahead.
+                try { exited = _ffmpeg.HasExited; } catch { exited = true; }
+                if (!exited)
+                {
+                    Log("Already streaming.");
+                    Dispatcher.UIThread.Post(() => SetReadyState(true));
+                    return;
+                }
+            }
+            await StartStreamingCoreAsync(restarting).ConfigureAwait(false);
+            ShowStartupResult();
+        }
+        finally
+        {
+            // Runs on every path, including the early returns, so the start token source is
+            // disposed and the gate is always released for the next start or stop.
+            _startRequestCts?.Dispose();
+            _startRequestCts = null;
+            _streamGate.Release();
+        }
     }
-    finally
-    {
-        // Runs on every path, including the early returns, so the start token source is
-        // disposed and the gate is always released for the next start or stop.
-        _startRequestCts?.Dispose();
-        _startRequestCts = null;
-        _streamGate.Release();
-    }
-}
 }
